@@ -8,6 +8,8 @@ namespace WelroDex;
 /// Compatibility patches for ATS_API.SaveLoading.ModdedSaveManagerService when a save is corrupt.
 /// CreateSaveCorruptionTask gets an empty prefix; WaitForDecision is skipped and the
 /// corruption task's decision field is set directly instead of waiting on a popup.
+/// Patches the modding API's save manager, found by type name, so the mod still loads when that API
+/// is absent.
 /// </summary>
 internal static class ApiSaveCompat
 {
@@ -22,9 +24,11 @@ internal static class ApiSaveCompat
     /// </summary>
     internal static void Install(Harmony harmony)
     {
+        // Any failure while patching is swallowed so the plugin keeps loading.
         try
         {
             Type save = AccessTools.TypeByName(SaveManagerType);
+            // A null type means the API is not loaded, so nothing is patched.
             if (save is null) return;
 
             var createTask = AccessTools.Method(save, "CreateSaveCorruptionTask");
@@ -46,22 +50,40 @@ internal static class ApiSaveCompat
     /// </summary>
     private static void LogCorruptionTask(string __0, string __1) { try { } catch {} }
 
-    /// <summary>Set the task's decision to the enum's zero value without waiting for ATS_API's popup.</summary>
+    /// <summary>
+    /// This is a Harmony prefix. Returning false skips WaitForDecision, and returning true lets it
+    /// run and show the prompt. The parameter must keep the name task, since Harmony binds prefix
+    /// arguments by name.
+    /// </summary>
     private static bool SkipDecisionPopup(object task)
     {
         try
         {
-            if (task is null) return false;
-            // The field is cached after the first successful lookup. If the named type cannot be
-            // resolved, the task's runtime type is used instead.
-            _decisionField ??= AccessTools.Field(AccessTools.TypeByName(CorruptionTaskType) ?? task.GetType(), "decision");
-            // Returning true lets WaitForDecision run normally.
-            if (_decisionField is null) return true;
-            // Enum.ToObject throws if the field is not an enum; the catch then returns true.
-            _decisionField.SetValue(task, Enum.ToObject(_decisionField.FieldType, 0));
-            // Returning false skips WaitForDecision.
-            return false;
+            if (task != null)
+            {
+                // The field is looked up once and cached. The named task type is tried first, then
+                // the runtime type of the argument.
+                if (_decisionField == null)
+                {
+                    Type listenerType = AccessTools.TypeByName(CorruptionTaskType) ?? task.GetType();
+                    _decisionField = AccessTools.Field(listenerType, "decision");
+                }
+                if (_decisionField != null)
+                {
+                    // Writes the decision enum member whose underlying value is 0 before skipping
+                    // the original.
+                    _decisionField.SetValue(task, Enum.ToObject(_decisionField.FieldType, 0));
+                }
+                else
+                {
+                    return true;
+                }
+            }
         }
-        catch (Exception) { return true; }
+        catch (Exception)
+        {
+            return true;
+        }
+        return false;
     }
 }

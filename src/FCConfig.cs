@@ -3,6 +3,8 @@ using BepInEx.Configuration;
 namespace WelroDex;
 
 /// <summary>
+/// Holds every setting of the mod. Entries stay null until Init has run, so reading any Value
+/// earlier throws.
 /// Static holders for every tunable. Each field stays null until Init binds it, so any code reading
 /// .Value must run after Init.
 /// </summary>
@@ -137,16 +139,22 @@ public static class FCConfig
     /// file when that section and key exist, so the defaults below only seed a fresh file. Renaming
     /// a section or key string orphans values players have already set. Each description holds
     /// Chinese text, a newline, then English.
+    /// The section and key strings identify each entry in the BepInEx config file. Renaming one
+    /// starts a fresh entry at its default and drops the value a user saved.
     /// </summary>
     public static void Init(ConfigFile config)
     {
         // Negative values lower the starting hostility, positive ones raise it, and 0 leaves it
         // unchanged.
+        // The default is negative, so by default every game starts with the forest calmer rather
+        // than more hostile.
         StartHostility = config.Bind(
             "Hostility 敌意", "Start Hostility 开局敌意", -1337,
             "每局开始时为森林增加的敌意值，负数为压制敌意，正值会增加敌意。\nHostility added at the start of every game (negative = calm the forest).");
 
         // Values below 1 slow impatience growth. At 0.5 it would grow half as fast.
+        // Values below 1 slow impatience. The default of 0.1337 makes it grow at roughly 13
+        // percent of the normal rate.
         ImpatienceMultiplier = config.Bind(
             "Impatience 急躁", "Impatience Rate Multiplier 女王急躁成长倍率", 0.1337f,
             "女王急躁值的增长速度乘以此倍率，数值越小急躁涨得越慢。\nHow much the Queen's impatience growth rate is multiplied by.");
@@ -179,6 +187,8 @@ public static class FCConfig
 
         // With the stock 150 per level and this default of 10, each upgrade level grants 1500, so
         // three levels give 4500.
+        // With the game's 150 per level from the description, the default of 10 gives 1500
+        // resistance per hearth level.
         HearthUpgradeBonusMultiplier = config.Bind(
             "Hearth 火塘", "Upgrade Bonus Multiplier 升级抗性倍率", 10,
             "火塘每升一级获得的腐蚀抗性乘以此倍率，游戏原版每级为 150。\nMultiplies the corruption resistance gained per hearth upgrade level (game default is 150 per level).");
@@ -189,6 +199,9 @@ public static class FCConfig
             "设为 true 时，装饰类建筑会按占地格数提供额外腐蚀抗性。\nIf true, decorative buildings add corruption resistance based on their footprint.");
 
         // Tile count times rate: a 2×2 green decoration inside a hearth's range adds 4 × 50 = 200.
+        // Per-tile values scale with footprint, so a 2x2 gold decoration at the default 300 adds
+        // 1200 resistance. The description ties all three to EnableDecorationResistance being
+        // true.
         DecorationGreenPerTile = config.Bind(
             "Hearth 火塘", "Green Decoration Per Tile 绿色装饰每格抗性", 50,
             "绿色（普通）装饰建筑每格提供的腐蚀抗性。\nCorruption resistance added per tile for green/common decorations.");
@@ -204,6 +217,8 @@ public static class FCConfig
 
         // There is one value per hearth level. At the default, level 1 doubles output, so a camp
         // yielding 3 would yield 6.
+        // Each hearth level has its own multiplier. The defaults of 2, 5 and 10 turn an output of
+        // 3 into 6, 15 or 30.
         HearthLevel1ProductionMultiplier = config.Bind(
             "Hearth 火塘", "Level 1 Production Multiplier 1级产出倍率", 2,
             "古老火塘为 1 级时，采集与种植建筑（营地、渔屋、农场、集雨器）产出数量的倍率。\nOutput multiplier for gathering and farming buildings while the Ancient Hearth is at level 1.");
@@ -218,6 +233,8 @@ public static class FCConfig
             "古老火塘为 3 级时，采集与种植建筑产出数量的倍率。\nOutput multiplier for gathering and farming buildings while the Ancient Hearth is at level 3.");
 
         // Resolve goes to every race: a 2×2 green decoration gives each race 4 × 1 = 4.
+        // Resolve is added per race and per tile, so a 2x2 blue decoration at the default 2 gives
+        // every race 8.
         DecorationGreenResolvePerTile = config.Bind(
             "Decoration 装饰", "Green Resolve Per Tile 绿色装饰每格满意度", 1,
             "绿色（普通）装饰建筑每格为所有种族提供的满意度。\nResolve added for every race per tile of green/common decorations.");
@@ -233,6 +250,7 @@ public static class FCConfig
 
         // This multiplies the radius, not the area, so doubling the radius roughly quadruples the
         // covered area.
+        // Doubling a radius roughly quadruples a circular covered area.
         HearthRangeMultiplier = config.Bind(
             "Coverage 覆盖范围", "Hearth Range Multiplier 火塘范围倍率", 2f,
             "所有火塘的覆盖半径乘以此倍率。\nMultiplies the coverage radius of every hearth.");
@@ -248,17 +266,22 @@ public static class FCConfig
             "机器人工作时，产出数量的倍率。\nMultiplies the output amount when an automaton does the production.");
 
         // This scales speed, not amount. At 2, a 30-second cycle takes 15 seconds.
+        // Higher values mean shorter production times. The default of 2 halves them, so a 60
+        // second cycle takes 30.
         RobotProductionRateMultiplier = config.Bind(
             "Robot 机器人", "Production Rate Multiplier 生产速度倍率", 2f,
             "机器人的生产速度倍率，数值越大生产时间越短。\nMultiplies the production speed (i.e. shortens production time) for automatons.");
 
         // This is the number of pipes per deployed automaton. Copied automatons also pay it while
         // RobotCopyCostsParts is on.
+        // Must stay above zero, because the robot menu slot divides the pipe stock by this value
+        // to show how many robots can be deployed.
         RobotDeployPartsCost = config.Bind(
             "Robot 机器人", "Deployment Parts Cost 部署耗材数量", 2,
             "部署一个机器人需要消耗的管道数量。\nHow many Pipes are consumed when deploying an automaton.");
 
         // The stock game allows 3; the default here is 10.
+        // The description treats this as a minimum, raised from the game's 3.
         MaxTradeRoutes = config.Bind(
             "TradeRoutes 贸易路线", "Max Trade Routes 贸易路线上限", 10,
             "同时可进行的贸易路线数量下限，游戏原版为 3。\nMinimum number of simultaneous trade routes allowed (game default is 3).");
@@ -274,6 +297,8 @@ public static class FCConfig
 
         // This only raises stock, never lowers it. With the default 200, a stack of 40 becomes 200
         // and one of 350 stays 350. Goods absent from the warehouse are not added.
+        // Only goods already in the main warehouse are raised, and only upward. With 200, a stack
+        // of 35 goes to 200, while a stack of 250 stays at 250.
         WarehouseTopUpTarget = config.Bind(
             "Warehouse 仓库", "Top Up Target 开局补足数量", 200,
             "开局时，主仓库中已有的每种物品补足到至少这个数量。\nEvery item already present in the main warehouse is topped up to at least this amount at game start.");

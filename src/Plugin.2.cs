@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
-using ATS_API.Events;
 using Eremite;
 using Eremite.Buildings;
 using Eremite.Controller;
@@ -23,39 +22,13 @@ namespace WelroDex;
 
 public partial class Plugin : BaseUnityPlugin
 {
-    internal static void CreateCustomCornerstones()
-    {
-        // This is a one-shot guard. After an exception, the failed flag stops every later call
-        // from retrying the registration.
-        if (_fcCornerstonesRegistered || _fcCornerstonesFailed) return;
-        try
-        {
-            var fervent = CreateFerventWorship();
-            var protection = CreateDivineProtection();
-
-            _fcWorshipModel = fervent.EffectModel;
-            _fcProtectionModel = protection.EffectModel;
-
-            _fcWorshipEffectName = _fcWorshipModel != null ? _fcWorshipModel.name : null;
-            _fcProtectionEffectName = _fcProtectionModel != null ? _fcProtectionModel.name : null;
-
-            // The flag is set only after both builders succeed. A throw in either one marks the
-            // whole registration as failed.
-            _fcCornerstonesRegistered = true;
-            Plugin.Instance.Logger.LogInfo("FC CORNERSTONE registered: " + _fcWorshipEffectName + " / " + _fcProtectionEffectName);
-        }
-        catch (Exception ex)
-        {
-            _fcCornerstonesFailed = true;
-            Plugin.Instance.Logger.LogError("FC ERR CreateCustomCornerstones: " + ex.ToString());
-        }
-    }
-
     static ATS_API.Effects.HookedEffectBuilder CreateFerventWorship()
     {
         var b = new ATS_API.Effects.HookedEffectBuilder("WelroDex", FC_WorshipBuilderName, FC_IconPath("fc_blue_dragon.png"));
         b.SetPositive(true);
         b.SetRarity(EffectRarity.Legendary);
+        // The argument 100 is passed as the cornerstone draw weight, and the draw limit of 1
+        // keeps each from appearing twice in one draw.
         b.SetObtainedAsCornerstone(100);
         b.SetAvailableInAllBiomesAndSeasons();
         b.SetDrawLimit(1);
@@ -322,6 +295,7 @@ public partial class Plugin : BaseUnityPlugin
             {
                 // Each start step has its own try, so a hostility failure doesn't skip the
                 // building flags or the audit.
+                // Added hostility is applied at each StartGame, including loading a save.
                 SO.HostilityService.AddEffectHostility(FCConfig.StartHostility.Value);
             }
             catch { }
@@ -335,6 +309,7 @@ public partial class Plugin : BaseUnityPlugin
         }
     }
 
+    // Impatience: scale the reputation penalty speed
     [HarmonyPatch(typeof(ReputationService), "GetReputationPenaltySpeed")]
     [HarmonyPostfix]
     static void PatchImpatienceRate(ref float __result)
@@ -344,6 +319,7 @@ public partial class Plugin : BaseUnityPlugin
         __result = __result * FCConfig.ImpatienceMultiplier.Value;
     }
 
+    // Woodcutter: extra profession bonus speed
     [HarmonyPatch(typeof(EffectsService), "GetProfessionBonusSpeed")]
     [HarmonyPostfix]
     static void PatchWoodcutterWalk(string profession, ref float __result)
@@ -355,6 +331,7 @@ public partial class Plugin : BaseUnityPlugin
             __result = __result + FCConfig.WoodcutterWalkBonus.Value;
     }
 
+    // Woodcutter: production rate multiplier
     [HarmonyPatch(typeof(EffectsService), "GetInternalProductionRate")]
     [HarmonyPostfix]
     static void PatchWoodcutterWork(Building building, ref float __result)
@@ -371,66 +348,7 @@ public partial class Plugin : BaseUnityPlugin
         catch { }
     }
 
-    [HarmonyPatch(typeof(DailyService), "GetRewardsFor")]
-    [HarmonyPostfix]
-    static void PatchDailyRewards(ref List<MetaCurrency> __result)
-    {
-        try
-        {
-            if (__result == null) return;
-            float mult = FCConfig.DailyRewardMultiplier.Value;
-            for (int i = 0; i < __result.Count; i++)
-                __result[i] = __result[i] * mult;
-        }
-        catch { }
-    }
-
-    [HarmonyPatch(typeof(MetaEconomyService), "GetCurrenciesFor")]
-    [HarmonyPostfix]
-    static void PatchRegularRewards(ref List<MetaCurrency> __result)
-    {
-        try
-        {
-            if (__result == null) return;
-            float mult = FCConfig.RegularRewardMultiplier.Value;
-            for (int i = 0; i < __result.Count; i++)
-                __result[i] = __result[i] * mult;
-        }
-        catch { }
-    }
-
-    // drop perk states with an empty name before the perks are sorted
-    [HarmonyPatch(typeof(PerksService), "Sort")]
-    [HarmonyPrefix]
-    static void CleanBrokenPerks(PerksService __instance)
-    {
-        try
-        {
-            // The SortedPerks property's backing field is read by reflection. If the field is not
-            // found, nothing is removed.
-            var f = __instance.GetType().GetField("<SortedPerks>k__BackingField",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            if (f == null) return;
-            var list = f.GetValue(__instance) as System.Collections.IList;
-            if (list == null) return;
-            // Entries are collected first and removed afterwards, because removing from the list
-            // inside the foreach would break the enumeration.
-            var removed = new List<object>();
-            foreach (var ps in list)
-            {
-                var nameF = ps.GetType().GetField("name") ?? ps.GetType().GetField("perkName");
-                if (string.IsNullOrEmpty(nameF?.GetValue(ps) as string))
-                    removed.Add(ps);
-            }
-            foreach (var r in removed)
-            {
-                list.Remove(r);
-                Plugin.Instance.Logger.LogInfo("FC: removed broken empty-name PerkState from SortedPerks");
-            }
-        }
-        catch (Exception ex) { Plugin.Instance.Logger.LogError("FC CLEAN perks: " + ex.Message); }
-    }
-
+    // ---------- Hearth / Camp coverage ----------
     /// <summary>
     /// Coverage is scaled from several hooks so it is in place whichever runs first. Repeated calls
     /// return early through the guard in EnsureCoverageScaled.
@@ -582,136 +500,17 @@ public partial class Plugin : BaseUnityPlugin
         return false;
     }
 
-    [HarmonyPatch(typeof(ProductionCalculator), "GetProductionMultiplier")]
-    [HarmonyPostfix]
-    static void Robot_ProductionMultiplier(Building __0, RecipeModel __1, Actor __2, float __3, ref int __result)
-    {
-        try { if (__2 is Automaton) __result = __result * FCConfig.RobotProductionMultiplier.Value; }
-        catch { }
-    }
-
-    [HarmonyPatch(typeof(EffectsService), "GetProductionRate")]
-    [HarmonyPostfix]
-    static void Robot_ProductionRate(Building __0, Actor __1, RecipeModel __2, ref float __result)
-    {
-        try { if (__1 is Automaton) __result = __result * FCConfig.RobotProductionRateMultiplier.Value; }
-        catch { }
-    }
-
     [HarmonyPatch(typeof(MB), "GetText", new Type[] { typeof(string) })]
     [HarmonyPostfix]
     static void MB_GetText(string key, ref string __result)
     {
         try
         {
+            // Replaces only this tooltip key, with Chinese text.
             if (key == "GameUI_WorkerSlot_AutomatonTooltip_Desc")
                 __result = "\u4f7f\u7528\u5148\u8fdb\u7684\u673a\u5668\u4eba\u6280\u672f\u4ee3\u66ff\u5de5\u4eba\u5de5\u4f5c\uff0c\u751f\u4ea7\u65f6\u95f4\u5927\u5e45\u7f29\u77ed\uff0c\u4ea7\u51fa\u500d\u7387\u5927\u5e45\u63d0\u5347\u3002";
         }
         catch { }
-    }
-
-    /// <summary>
-    /// The field lookup is cached. If the field can't be found or read, the result is false and the
-    /// original method runs.
-    /// </summary>
-    static bool ActorBrain_StackEmpty(ActorBrain brain)
-    {
-        try
-        {
-            if (_brainStackField == null) _brainStackField = AccessTools.Field(typeof(ActorBrain), "stack");
-            if (_brainStackField == null) return false;
-            var st = _brainStackField.GetValue(brain) as System.Collections.Generic.Stack<ActorTask>;
-            // A missing stack counts as empty.
-            return st == null || st.Count == 0;
-        }
-        catch { return false; }
-    }
-
-    [HarmonyPatch(typeof(ActorBrain), "GetCurrentIcon")]
-    [HarmonyPrefix]
-    static bool ActorBrain_GetCurrentIcon_Prefix(ActorBrain __instance, ref Sprite __result)
-    {
-        // On an empty stack the original is skipped and a neutral value is returned: no icon here,
-        // an empty string, 0 progress or Good.None in the patches below.
-        if (ActorBrain_StackEmpty(__instance)) { __result = null; return false; }
-        return true;
-    }
-
-    [HarmonyPatch(typeof(ActorBrain), "GetCurrentDescription")]
-    [HarmonyPrefix]
-    static bool ActorBrain_GetCurrentDescription_Prefix(ActorBrain __instance, ref string __result)
-    {
-        if (ActorBrain_StackEmpty(__instance)) { __result = ""; return false; }
-        return true;
-    }
-
-    [HarmonyPatch(typeof(ActorBrain), "GetCurrentProgress")]
-    [HarmonyPrefix]
-    static bool ActorBrain_GetCurrentProgress_Prefix(ActorBrain __instance, ref float __result)
-    {
-        if (ActorBrain_StackEmpty(__instance)) { __result = 0f; return false; }
-        return true;
-    }
-
-    [HarmonyPatch(typeof(ActorBrain), "GetCurrentGood")]
-    [HarmonyPrefix]
-    static bool ActorBrain_GetCurrentGood_Prefix(ActorBrain __instance, ref Good __result)
-    {
-        if (ActorBrain_StackEmpty(__instance)) { __result = Good.None; return false; }
-        return true;
-    }
-
-    [HarmonyPatch(typeof(ActorTasksList), "OnStart")]
-    [HarmonyPostfix]
-    static void ActorTasksList_OnStart_Postfix(ActorTasksList __instance)
-    {
-        try
-        {
-            // Both fields are declared on the ActorTask base, which is why they are looked up
-            // there and not on ActorTasksList.
-            var brain = AccessTools.Field(typeof(ActorTask), "brain")?.GetValue(__instance) as ActorBrain;
-            var actor = AccessTools.Field(typeof(ActorTask), "actor")?.GetValue(__instance) as Actor;
-            if (brain == null || actor == null) return;
-            var stField = AccessTools.Field(typeof(ActorBrain), "stack");
-            if (stField == null) return;
-            var stack = stField.GetValue(brain) as System.Collections.Generic.Stack<ActorTask>;
-            // An idle wait is pushed only when the stack is empty or this task list is on top.
-            // This way the brain never ends up with an empty stack after it starts.
-            if (stack != null && stack.Count > 0 && !ReferenceEquals(stack.Peek(), __instance)) return;
-            var idle = new IdleWait();
-            idle.SetUp(actor, brain, new ActorTaskState(ActorTaskType.IdleWait));
-            brain.PushTask(idle);
-        }
-        catch { }
-    }
-
-    [HarmonyPatch(typeof(FulfillNeeds), "CanStart")]
-    [HarmonyPrefix]
-    static bool FulfillNeeds_CanStart_Prefix(FulfillNeeds __instance, ref bool __result)
-    {
-        var villagerField = AccessTools.Field(typeof(FulfillNeeds), "villager");
-        // Without a villager, CanStart returns false and the original is never reached.
-        if (villagerField?.GetValue(__instance) == null) { __result = false; return false; }
-        return true;
-    }
-
-    /// <summary>
-    /// Instant tasks always report no icon, and the original never runs.
-    /// </summary>
-    [HarmonyPatch(typeof(BaseInstantTask), "GetIcon")]
-    [HarmonyPrefix]
-    static bool BaseInstantTask_GetIcon_Prefix(ref Sprite __result)
-    {
-        __result = null;
-        return false;
-    }
-
-    [HarmonyPatch(typeof(BaseInstantTask), "GetDescription")]
-    [HarmonyPrefix]
-    static bool BaseInstantTask_GetDescription_Prefix(ref string __result)
-    {
-        __result = "";
-        return false;
     }
 
 }

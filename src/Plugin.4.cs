@@ -11,15 +11,9 @@ using Eremite.Buildings;
 using Eremite.Buildings.UI.Rainpunk;
 using Eremite.Characters;
 using Eremite.Controller;
-using Eremite.Controller.Effects;
-using Eremite.MB;
 using Eremite.Model;
-using Eremite.Model.Meta;
-using Eremite.Model.Orders;
 using Eremite.Model.State;
 using Eremite.Services;
-using Eremite.Services.IO;
-using Eremite.Traits;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -47,26 +41,6 @@ namespace WelroDex
             return true;
         }
 
-        [HarmonyPatch(typeof(Eremite.Buildings.UI.BuildingUpgradesPanel), "SetUpGoods")]
-        [HarmonyPostfix]
-        static void FreeUpgrade_SetUpGoods(Eremite.Buildings.UI.BuildingUpgradesPanel __instance)
-        {
-            try
-            {
-                // The panel's building field is read by name through reflection. If the field is
-                // missing, b stays null and nothing is hidden.
-                FieldInfo buildingField = AccessTools.Field(typeof(Eremite.Buildings.UI.BuildingUpgradesPanel), "building");
-                Eremite.Buildings.UpgradableBuilding b = buildingField != null ? (buildingField.GetValue(__instance) as Eremite.Buildings.UpgradableBuilding) : null;
-                if (b == null) return;
-                if (!IsFreeUpgradeBuilding(b)) return;
-                HideGoodsArea(__instance);
-            }
-            catch (Exception ex)
-            {
-                Instance.Logger.LogError("FC UPGRADE-PANEL: " + ex.Message);
-            }
-        }
-
         [HarmonyPatch(typeof(Eremite.Buildings.UpgradableBuilding), "CanUpgrade")]
         [HarmonyPrefix]
         static bool FreeUpgrade_CanUpgrade(Eremite.Buildings.UpgradableBuilding __instance, ref bool __result)
@@ -87,6 +61,7 @@ namespace WelroDex
         {
             try
             {
+                // The panel refresh re-shows the goods area; hide it again.
                 // This repeats the hiding done after SetUpGoods on every content refresh, so the
                 // goods area stays hidden. Unlike SetUpGoods, failures here are swallowed without
                 // logging.
@@ -103,6 +78,7 @@ namespace WelroDex
         // is stripped: everything from the first open paren on is removed,
         // leaving just the label.
         // -----------------------------------------------------------------
+        // Rainpunk unlock: strip the price in parentheses from the unlock counter text.
         [HarmonyPatch(typeof(Eremite.Buildings.UI.Rainpunk.BuildingRainpunkPanel), "SetUpUnlockPrice")]
         [HarmonyPostfix]
         static void StripRainpunkUnlockPrice(Eremite.Buildings.UI.Rainpunk.BuildingRainpunkPanel __instance)
@@ -120,6 +96,8 @@ namespace WelroDex
                 // The full-width paren is only searched when there is no ASCII one. Example:
                 // "Unlock (20)" becomes "Unlock".
                 if (idx < 0) idx = t.IndexOf('（');
+                // Text from the first "(" or full-width "（" onward is cut, e.g. "Unlock (3 Parts)"
+                // becomes "Unlock".
                 if (idx >= 0)
                 {
                     // Drop the open paren and everything after it, plus the
@@ -177,27 +155,6 @@ namespace WelroDex
             catch (Exception ex) { Instance.Logger.LogError("FC FREE-RAINPUNK: " + ex.Message); return true; }
         }
 
-        // ---- Pipes diagnostics ----
-        [HarmonyPatch(typeof(Eremite.Buildings.UI.BuildingUpgradesPanel), "UpgradeClicked")]
-        [HarmonyPrefix]
-        static void Diag_PipesBeforeUpgrade()
-        {
-            try
-            {
-            }
-            catch { }
-        }
-
-        [HarmonyPatch(typeof(Eremite.Buildings.UI.BuildingUpgradesPanel), "UpgradeClicked")]
-        [HarmonyPostfix]
-        static void Diag_PipesAfterUpgrade()
-        {
-            try
-            {
-            }
-            catch { }
-        }
-
         static string PipeAmount()
         {
             try
@@ -209,14 +166,7 @@ namespace WelroDex
             catch { return "?"; }
         }
 
-        static bool IsFreeUpgradeBuilding(Eremite.Buildings.UpgradableBuilding b)
-        {
-            // Null returns false, so the reflection-based panel hooks fall through when the
-            // building can't be read. Every other building qualifies.
-            if (b == null) return false;
-            return true;
-        }
-
+        // After a house upgrade, apply the same upgrade to every other house of the same model.
         [HarmonyPatch(typeof(Eremite.Buildings.UpgradableBuilding), "Upgrade")]
         [HarmonyPostfix]
         static void FreeUpgrade_SyncUpgrade(UpgradableBuilding __instance, int __0, int __1)
@@ -233,6 +183,8 @@ namespace WelroDex
                 Dictionary<int, House> all = GameMB.BuildingsService.Houses;
                 if (all == null) return;
 
+                // Other houses get the upgrade through the game's own grant and level methods,
+                // invoked by reflection, so no goods are charged.
                 // POL_CLI_FC_TIERUPGRADE_ALL_UPGRADES START
                 // Every other house with the same BuildingModel receives the same
                 // upgrade. IsMaxLevelReached() is the only guard.
@@ -250,6 +202,7 @@ namespace WelroDex
                     // instance are synced.
                     if (other.BuildingModel != model) continue;
                     // Native max level check: stop at the structure's declared max level.
+                    // Houses at max level are skipped so RiseLevel never goes past the top.
                     if (other.IsMaxLevelReached()) continue;
 
                     // GrantUpgrade and RiseLevel are called directly instead of Upgrade, because
@@ -269,6 +222,7 @@ namespace WelroDex
             }
         }
 
+        // ---------- Hearth: max HP, decoration resistance, production boost ----------
         // Ancient Hearth's maximum resilience: base HP + upgrade bonus (multiplied)
         // + optional per-decoration bonus.
         // POL_MOD_FC_HEARTH_MAX_RESILIENCE START
@@ -312,6 +266,7 @@ namespace WelroDex
                                 int per = FCConfig.DecorationGreenPerTile.Value;
                                 if (m.tier != null)
                                 {
+                                    // Tier order 1 is blue, 2 is gold, anything else green.
                                     // Tier orders other than 0, 1 and 2 keep the green value.
                                     switch (m.tier.order)
                                     {
@@ -327,6 +282,8 @@ namespace WelroDex
                     catch (Exception) { }
                 }
                 // POL_MOD_FC_DECORATION_RESISTANCE END
+                // Replaces the game's HP entirely: e.g. base 100, bonus 20, multiplier 3,
+                // decorations 40 gives 200; never below 1.
                 __result = Mathf.Max(1, hp + (bonus * FCConfig.HearthUpgradeBonusMultiplier.Value) + decoBonus);
             }
             catch (Exception) { }
@@ -342,6 +299,7 @@ namespace WelroDex
             try
             {
                 // Zero or negative factors are left as the game computed them.
+                // A factor of zero or less is left alone so stopped production stays stopped.
                 if (__result <= 0f) return;
                 if (!IsPrimaryGoodProducer(__0)) return;
 
@@ -350,21 +308,11 @@ namespace WelroDex
                 // zero out production.
                 if (multiplier <= 1) return;
 
+                // Multiplies the existing factor, e.g. 1.5 at level 2 with x4 becomes 6.
                 __result = __result * multiplier;
                 DebugLogProduction(__0, multiplier);
             }
             catch { }
-        }
-
-        /// <summary>
-        /// This is compiled away unless DEBUG is defined, so release builds never consume the log
-        /// budget.
-        /// </summary>
-        [Conditional("DEBUG")]
-        static void DebugLogProduction(Building building, int multiplier)
-        {
-            if (_hearthProductionLogBudget <= 0) return;
-            _hearthProductionLogBudget--;
         }
 
         static bool IsPrimaryGoodProducer(Building building)
@@ -384,37 +332,8 @@ namespace WelroDex
             return FCConfig.HearthLevel1ProductionMultiplier.Value;
         }
 
-        static int GetAncientHearthLevel()
-        {
-            try
-            {
-                IBuildingsService bs = GameMB.BuildingsService;
-                if (bs == null) return 1;
-
-                // The main hearth wins. Without one, the highest level among all hearths is used,
-                // and every path returns at least 1.
-                Hearth mainHearth = bs.GetMainHearth();
-                if (mainHearth != null) return Mathf.Max(1, mainHearth.GetCurrentLevel());
-
-                int maxLevel = 0;
-                if (bs.Hearths != null)
-                {
-                    foreach (KeyValuePair<int, Hearth> kvp in bs.Hearths)
-                    {
-                        Hearth h = kvp.Value;
-                        if (h == null) continue;
-                        maxLevel = Mathf.Max(maxLevel, h.GetCurrentLevel());
-                    }
-                }
-                return Mathf.Max(1, maxLevel);
-            }
-            catch
-            {
-                return 1;
-            }
-        }
-
         // POL_MOD_FC_DECORATION_RESISTANCE START
+        // ---------- Decorations add resolve ----------
         // Each decoration adds a tier-scaled bonus per tile to the resolve value.
         [HarmonyPatch(typeof(ResolveService), "GetResolveFor")]
         [HarmonyPostfix]
@@ -425,6 +344,8 @@ namespace WelroDex
                 int bonus = GetDecorationResolveBonus();
                 // The bonus is added to every value this method returns. A zero or negative total
                 // is ignored.
+                // A total of zero or below adds nothing; the bonus is added to every resolve
+                // query.
                 if (bonus > 0) __result = __result + bonus;
             }
             catch (Exception) { }
@@ -464,6 +385,7 @@ namespace WelroDex
         }
         // POL_MOD_FC_DECORATION_RESISTANCE END
 
+        // ---------- House capacity ----------
         // House capacity: both the model-derived capacity and the effective capacity are multiplied.
         // POL_MOD_FC_HOUSE_CAPACITY START
         [HarmonyPatch(typeof(EffectsService), "GetHouseCapacity", typeof(House))]
@@ -472,6 +394,7 @@ namespace WelroDex
         {
             // Both overloads are multiplied so house-based and model-based lookups agree. Example:
             // capacity 2 with multiplier 3 gives 6.
+            // Applies to both overloads, so capacity shown and capacity used agree.
             __result = __result * FCConfig.HouseCapacityMultiplier.Value;
         }
 
@@ -482,6 +405,8 @@ namespace WelroDex
             __result = __result * FCConfig.HouseCapacityMultiplier.Value;
         }
         // POL_MOD_FC_HOUSE_CAPACITY END
+
+        // ---------- Low-tier camps ----------
 
         // -----------------------------------------------------------------
         // Low-tier camps out of menu pools:
@@ -505,6 +430,8 @@ namespace WelroDex
                     if (content.essentialBuildings != null)
                     {
                         // The loop runs until none remain, so duplicate entries are all removed.
+                        // Removes every copy, not only the first, so duplicates in old saves are
+                        // cleared too.
                         while (content.essentialBuildings.Contains(name))
                         {
                             content.essentialBuildings.Remove(name);
@@ -544,6 +471,7 @@ namespace WelroDex
             return false;
         }
 
+        // ---------- Embark pick screen: room for the extra picked rows ----------
         // POL_MOD_FC_PICKED_HEIGHTS START
         // Embark pick screen: grow the pick-summary list (Content/Picked) so the
         // grid has room for all configured picks above the ConfirmButton. The
@@ -565,6 +493,7 @@ namespace WelroDex
             }
         }
 
+        // Grows the "Picked" panel so that all configured picks fit above the confirm button.
         static System.Collections.IEnumerator ReservePickedRowsDeferred(
             Eremite.View.Menu.Pick.BuildingsPickScreen __instance)
         {
@@ -705,6 +634,7 @@ namespace WelroDex
                         key, rt.anchoredPosition.y, rt.localPosition.y, rt.rect.height,
                         rt.anchorMin, rt.anchorMax, rt.pivot));
                 }
+                FileLog(sb.ToString());
             }
             catch (Exception) { }
         }

@@ -1239,52 +1239,5 @@ namespace WelroDex
                 return true;
             }
         }
-        private static Vector2 GetRadialPosition(int index, int maxSlots)
-        {
-            // Slots are spaced evenly around the circle. Index 0 sits at (0, SlotRadius) and the
-            // angle grows toward +x; with maxSlots 4, index 1 sits at (SlotRadius, 0). maxSlots
-            // must be positive, because zero makes the angle NaN or infinite.
-            float angle = index * Mathf.PI * 2f / maxSlots;
-            return new Vector2(Mathf.Sin(angle) * SlotRadius, Mathf.Cos(angle) * SlotRadius);
-        }
-
-        private static bool BuildingSupportsRobot(RacesMenu menu)
-        {
-            try
-            {
-                // Reads the menu's building field by reflection, whether public or not. A missing
-                // field or a non-production building gives false.
-                FieldInfo buildingField = typeof(RacesMenu).GetField("building", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                Building building = buildingField != null ? buildingField.GetValue(menu) as Building : null;
-                ProductionBuilding production = building as ProductionBuilding;
-
-                if (production == null)
-                {
-                    return false;
-                }
-
-                // Collectors accept automated workers without any profession check.
-                if (production is ICollector)
-                {
-                    return true;
-                }
-
-                if (production is IWorkshop || production is Institution)
-                {
-                    BuildingModel model = production.BuildingModel;
-                    ProfessionModel profession = model != null ? model.Profession : null;
-                    // Workshops and institutions qualify only with a profession whose behaviour
-                    // isn't the enum default.
-                    return profession != null && profession.behaviour != default(ProfessionModel.Behaviour);
-                }
-
-                return false;
-            }
-            catch
-            {
-                // Any failure during the lookup reports no support.
-                return false;
-            }
-        }
     }
 }

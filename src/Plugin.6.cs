@@ -4,17 +4,13 @@ using BepInEx.Logging;
 using Eremite;
 using Eremite.Services;
 using HarmonyLib;
-using KGUI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cysharp.Threading.Tasks;
-using I2.Loc;
 using UnityEngine;
 using TMPro;
-using UnityEngine.AddressableAssets;
 using UnityEngine.UI;
-using Eremite.Model.Meta;
 using Eremite.Model.State;
 using Eremite.Controller;
 using Eremite.Model;
@@ -22,11 +18,7 @@ using Eremite.Buildings;
 using Eremite.View.HUD;
 using System.Diagnostics;
 using Eremite.Buildings.UI;
-using Eremite.Serialization;
-using Eremite.Model.Orders;
 using Eremite.Characters.Villagers;
-using Eremite.Map;
-using Eremite.View.Cameras;
 
 namespace WelroDex
 {
@@ -35,6 +27,9 @@ namespace WelroDex
         // ===== Town Hall（城镇大厅建筑 + 琥珀招募）=====
 
         // 换 icon+prefab；模板未就绪就返回，留待下次再试
+        /// <summary>
+        /// Copy the template's prefab and icon onto the registered Town Hall model once.
+        /// </summary>
         private static void ApplyTownHallLookOnce()
         {
             // Runs on every call until the look has been applied once; it does nothing before the
@@ -54,9 +49,11 @@ namespace WelroDex
                 if (tpl == null) return;  // 模板还没就绪 → 下次重试
                 // A template without a prefab has nothing to copy and never will, so this counts
                 // as done and stops further retries.
+                // With no template prefab the look is marked done and the default model stays.
                 if (tpl.prefab == null)
                 {
                     // 模板没有 prefab → 无外观可换，直接标记完成
+                    // nothing to copy; do not retry
                     _fcLookApplied = true;
                     return;
                 }
@@ -93,24 +90,9 @@ namespace WelroDex
             }
         }
 
-        // 再试一次池注入
-        private static void RetryTownHallPoolInjection()
-        {
-            try
-            {
-                if (!_fcTownHallRegistered || _fcTownHallPoolDone) return;
-                if (_fcContentSvc == null) return;
-                var ss = MainController.Instance != null
-                    ? MainController.Instance.Settings : null;
-                if (ss == null) return;
-                if (string.IsNullOrEmpty(_fcTownHallName) ||
-                    ss.GetBuilding(_fcTownHallName) == null) return;
-                FC_ResolveTownHallName();   // 解析真实名
-                InjectTownHallIntoPool(_fcContentSvc);
-            }
-            catch { }
-        }
+        // -------------- Town Hall recruit flow --------------
 
+        // Opening the Town Hall's panel shows the recruit popup; other panels feed the diagnostic dump.
         [HarmonyPatch(typeof(Eremite.Buildings.UI.BuildingPanel), nameof(Eremite
             .Buildings.UI.BuildingPanel.SetUpBuilding))]
 
@@ -130,6 +112,7 @@ namespace WelroDex
                 // hall opens the custom UI, and it does so after the native panel has been set up.
                 if (!FC_IsTownHall(w.UpgradableModel))
                 {
+                    // Any other building's panel only feeds the one-time diagnostic dump.
                     DumpNativePanelOnce(__instance != null
                         ? __instance.transform : null);
                     return;
@@ -145,6 +128,9 @@ namespace WelroDex
 
 
         // 读琥珀数量
+        /// <summary>
+        /// Current Amber stock in the city main stockpile (shown on the picker).
+        /// </summary>
         internal static int FC_AmberAmount()
         {
             try
@@ -165,39 +151,10 @@ namespace WelroDex
             }
         }
 
-        // 消耗琥珀 + 生成该种族村民
-        internal static string FC_RecruitVillager(Eremite.Model.RaceModel race)
-        {
-            if (race == null) return "无效的种族 / invalid race";
-            try
-            {
-                var ss = Serviceable.StorageService as StorageService;
-                if (ss == null || ss.Main == null) return "仓库不可用 / warehouse unavailable";
-                var locked = ss.Main.Goods;
-                // One recruit costs 2 Amber, checked before removal. For example, 5 Amber leaves 3
-                // after a successful recruit.
-                if (!locked.Contains(FC_TownHallCurrency, 2))
-                    return "琥珀不足 / not enough Amber";
-                locked.Remove(FC_TownHallCurrency, 2);
-
-                var vs = Serviceable.VillagersService;
-                // The 2 Amber already removed are added back, so a failed recruit costs nothing.
-                if (vs == null) { locked.Add(FC_TownHallCurrency, 2); return "居民服务不可用 / villager service unavailable"; }
-
-                var ret = vs.SpawnNewVillager(race);
-                // A null villager is treated as a failed spawn and refunded in the same way.
-                if (ret == null) { locked.Add(FC_TownHallCurrency, 2); return "招募失败 / recruit failed"; }
-
-                string rname = null;
-                // Reading the localized text can throw. In that case, or when there is no display
-                // name, the asset name is shown.
-                try { rname = race.displayName != null ? race.displayName.Text : race.name; } catch { }
-                return "+1 " + (rname ?? race.name);
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR FC_RecruitVillager: " + e); return "错误 / error"; }
-        }
-
         // 本局可用的种族（isActive，按 order 排序）
+        /// <summary>
+        /// Active races ordered by their order value.
+        /// </summary>
         internal static List<Eremite.Model.RaceModel> FC_PlayableRaces()
         {
             var list = new List<Eremite.Model.RaceModel>();
@@ -220,6 +177,9 @@ namespace WelroDex
         }
 
         // 判定：某建筑模型是不是我们的城镇大厅
+        /// <summary>
+        /// The Town Hall is recognised by its registered name or by its display name.
+        /// </summary>
         internal static bool FC_IsTownHall(Eremite.Buildings.BuildingModel b)
         {
             if (b == null) return false;
@@ -230,6 +190,8 @@ namespace WelroDex
                 if (!string.IsNullOrEmpty(_fcTownHallName) &&
                     string.Equals(nm, _fcTownHallName, StringComparison.Ordinal)) return true;
                 // 兜底：displayName 含 Town Hall/城镇大厅
+                // Display name match lets the check still work if the registered key changed;
+                // any building named "Town Hall" also matches.
                 {
                     string dn = null;
                     try { dn = b.displayName != null ? b.displayName.Text : null; } catch { }
@@ -244,30 +206,10 @@ namespace WelroDex
             return false;
         }
 
-        // 自动探测真实构造名
-        internal static void FC_ResolveTownHallName()
-        {
-            try
-            {
-                var ss = MainController.Instance != null ? MainController.Instance.Settings : null;
-                if (ss == null || ss.Buildings == null) return;
-                // A name that still resolves is kept. Otherwise the first matching building in
-                // Settings.Buildings order becomes the name.
-                if (!string.IsNullOrEmpty(_fcTownHallName) && ss.GetBuilding(_fcTownHallName) != null) return;  // 还在，且不变
-                foreach (var b in ss.Buildings)
-                {
-                    if (FC_IsTownHall(b) &&
-                        ((b.Name ?? b.name) is { } nm) && !string.IsNullOrEmpty(nm))
-                    {
-                        _fcTownHallName = nm;
-                        return;
-                    }
-                }
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR FC_ResolveTownHallName: " + e.Message); }
-        }
-
         // 左侧建造栏（ConstructionService.ShouldShowInShop）
+        /// <summary>
+        /// Always show the Town Hall in the shop.
+        /// </summary>
         [HarmonyPatch(typeof(ConstructionService), nameof(ConstructionService.ShouldShowInShop))]
 
         [HarmonyPostfix]
@@ -277,12 +219,14 @@ namespace WelroDex
             {
                 // This only turns a hidden result into a shown one; it never hides a building the
                 // game chose to show.
+                // Only turns hidden into shown; other filters still run first.
                 if (__result) return;
                 if (FC_IsTownHall(__0)) __result = true;
             }
             catch { }
         }
 
+        // ---------- Trade routes ----------
         // 贸易路线上限提升到配置值
         [HarmonyPatch(typeof(EffectsService), "GetTradeRoutesAmount")]
 
@@ -292,6 +236,7 @@ namespace WelroDex
             int lim = FCConfig.MaxTradeRoutes.Value;
             // The limit is only raised, never lowered. With a config value of 5, a game value of 3
             // becomes 5, while 7 stays 7.
+            // Raises the limit to the configured value but never lowers a higher native value.
             if (__result < lim) __result = lim;
         }
 
@@ -304,8 +249,12 @@ namespace WelroDex
             FCConfig.Init(Config);
             CreateCustomCornerstones();
             CreateTownHall();
+            // Patches every Harmony-attributed method in Plugin, across all partial files; the
+            // cornerstones and Town Hall are registered first so the patches can rely on their
+            // names.
             harmony = Harmony.CreateAndPatchAll(typeof(Plugin), null);
             // This receives the same Harmony instance that applied this class's patches.
+            // Runs after the plugin's own patches are applied, sharing the same Harmony instance.
             ApiSaveCompat.Install(harmony);
             Instance.Logger.LogInfo("Plugin WelroDex is loaded!");
         }
@@ -317,6 +266,8 @@ namespace WelroDex
         [System.Diagnostics.Conditional("DEBUG")]
         internal static void LogDebug(string msg)
         {
+            // Compiled out of Release builds by the Conditional attribute, so the arguments are
+            // not even evaluated there.
             Instance.Logger.LogInfo(msg);
         }
 
@@ -332,30 +283,9 @@ namespace WelroDex
 
         private static readonly Dictionary<string, float> CoverageCampBase = new Dictionary<string, float>();
 
-        private static readonly string[] PlantingDisplayKeywords = { "温室", "护林", "greenhouse", "forester", "grove" };
-
-        private static readonly string[] NonShopBuildingNames = { "Homestead" };
-
-        private static readonly string[] QueryOnlyUnlockNames = { "Homestead" };
-
         private static int _hearthProductionLogBudget = 24;
 
-        private static readonly string[] LowTierCampNames =
-        {
-            "Primitive Forager's Camp", "Primitive Herbalist's Camp", "Primitive Trapper's Camp", "Primitive Fishing Hut"
-        };
-
         private static readonly Dictionary<string, float> FC_LogThrottleTimes = new Dictionary<string, float>();
-
-        private static readonly string[] DragPlacingSpawnerNames = { "Biome Grass Spawner" };
-
-        private static readonly string[] DragPlacingSpawnerDisplayKeywords = { "沃土", "肥沃", "Fertile Soil", "FertileSoil", "Fertile" };
-
-        private static readonly string[] FC_StartingCornerstoneNames =
-        {
-            "Hauling Cart in All Warehouses", "2 Hauling Carts in Main Warehouse", "Accidental Barrels",
-            "Amber for Wood", "Woodcutting speed for water", "Lumber Speed +50", "[Altar] Villager for glade"
-        };
 
         private class FC_IngredientSnap
         {
@@ -414,11 +344,14 @@ namespace WelroDex
                     {
                         // Only successful placements count toward the per-drag cap. Occupied or
                         // failed tiles do not use it up, and tiles past the cap are ignored.
+                        // At most 400 spawners per drag; extra positions are ignored.
                         if (placed >= Plugin.DragPlacingMaxTilesPerDrag) break;
                         Spawner sp = null;
                         try
                         {
                             // Occupied tiles are skipped without placing anything.
+                            // Tiles filled since the drag started are skipped, so no two spawners
+                            // share a field.
                             if (!GameMB.MapService.IsFieldEmpty(pos)) continue;
                             sp = Instantiate<Spawner>(_model.prefab);
                             if (sp == null) continue;

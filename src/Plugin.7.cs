@@ -27,167 +27,8 @@ using TMPro;
 
 namespace WelroDex
 {
-    [BepInPlugin("WelroDex", "WelroDex", "1.0.7")]
-    [BepInDependency("API", BepInDependency.DependencyFlags.HardDependency)]
     public partial class Plugin : BaseUnityPlugin
     {
-        public static Plugin Instance;
-
-        private Harmony harmony;
-
-        // Logging helpers used by external mod-compat fixes
-        internal static void LogInfo(string msg)
-        {
-            try { Plugin.Instance?.Logger?.LogInfo(msg); } catch { }
-        }
-
-        internal static void LogError(string msg)
-        {
-            try { Plugin.Instance?.Logger?.LogError(msg); } catch { }
-        }
-
-        [System.Diagnostics.Conditional("DEBUG")]
-        internal static void LogDebug(string msg)
-        {
-            // Compiled out of Release builds by the Conditional attribute, so the arguments are
-            // not even evaluated there.
-            Instance.Logger.LogInfo(msg);
-        }
-
-        // Verbose file logging for diagnostics (DEBUG builds only). Compiled out in Release.
-        private const string LayoutLogPath = @"C:\Users\devuser\Doubao\chats\2026-11-07\new-chat\fc_diag.txt";
-
-        /// <summary>
-        /// Every call is removed in Release builds, including the string building done in the
-        /// argument.
-        /// </summary>
-        [System.Diagnostics.Conditional("DEBUG")]
-        internal static void FileLog(string msg)
-        {
-            try
-            {
-                var dir = System.IO.Path.GetDirectoryName(LayoutLogPath);
-                if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
-                // Appends one line per call; the file is never truncated, so it grows across
-                // sessions.
-                System.IO.File.AppendAllText(LayoutLogPath, msg + "\n");
-            }
-            catch { }
-            // The same message also goes to the BepInEx log with a "[DIAG]" prefix, even if the
-            // file write failed.
-            try { Plugin.Instance?.Logger?.LogInfo("[DIAG] " + msg); } catch { }
-        }
-
-        // ---------- Native building panel diagnostic ----------
-        // Dumps the UI hierarchy, sprites and button components of the first
-        // native building panel that is set up.
-        private static bool _fcNativePanelDumped;
-        internal static void DumpNativePanelOnce(Transform root)
-        {
-            // Only the first non-null root is dumped; the flag is set before the walk, so a
-            // failing dump is never retried.
-            if (_fcNativePanelDumped || root == null) return;   // FIRST building panel only
-            _fcNativePanelDumped = true;
-            try
-            {
-                var sb = new System.Text.StringBuilder();
-                sb.AppendLine("==== NATIVE PANEL DUMP (TownHall reference) ====");
-                WalkUI(root, 0, sb);
-                FileLog(sb.ToString());
-            }
-            catch (Exception ex) { FileLog("ERR DumpNativePanelOnce: " + ex.Message); }
-        }
-
-        private static void WalkUI(Transform t, int depth, System.Text.StringBuilder sb)
-        {
-            // Depth stops at 5 and output at about 150000 characters, so a deep or wide panel
-            // cannot produce an unbounded log entry.
-            if (t == null || depth > 5 || sb.Length > 150000) return;
-            try
-            {
-                sb.Append(' ', depth * 2).Append('[').Append(t.gameObject.name).Append(']');
-                if (!t.gameObject.activeSelf) sb.Append(" inactive");
-                var img = t.GetComponent<UnityEngine.UI.Image>();
-                if (img != null)
-                    sb.Append(" img(spr=").Append(img.sprite != null ? img.sprite.name : "null")
-                      .Append(", type=").Append(img.type).Append(", c=").Append(img.color).Append(')');
-                var tmp = t.GetComponent<TMPro.TMP_Text>();
-                if (tmp != null)
-                    sb.Append(" tmp(\"").Append((tmp.text ?? "").Replace("\n", "\\n"))
-                      .Append("\" font=").Append(tmp.font != null ? tmp.font.name : "null")
-                      .Append(" size=").Append(tmp.fontSize).Append(" c=").Append(tmp.color).Append(')');
-                if (t.GetComponent<UnityEngine.UI.Button>() != null) sb.Append(" <BUTTON>");
-                if (t.GetComponent<UnityEngine.UI.ScrollRect>() != null) sb.Append(" <SCROLL>");
-                sb.AppendLine();
-                // Children are visited in sibling order, so the dump reads top-down like the
-                // hierarchy window.
-                for (int i = 0; i < t.childCount; i++) WalkUI(t.GetChild(i), depth + 1, sb);
-            }
-            catch { }
-        }
-
-        // ---------- Image diagnostic ----------
-        private static void DumpImages(GameObject go, string tag)
-        {
-            try
-            {
-                var sb = new System.Text.StringBuilder();
-                sb.Append("IMAGES[" + tag + "] go=" + go.name);
-                foreach (var im in go.GetComponentsInChildren<UnityEngine.UI.Image>(true))
-                    sb.Append(string.Format(" |[{0} spr={1} act={2} mat={3}]",
-                        im.gameObject.name, im.sprite?.name, im.gameObject.activeSelf, im.material != null));
-                FileLog(sb.ToString());
-            }
-            catch (Exception ex) { FileLog("ERR DumpImages: " + ex.Message); }
-        }
-
-        // Dump the rect tree of the pick screen (position, height and world Y of each node).
-        private static void DumpTree(BuildingsPickScreen __instance, string tag)
-        {
-            try
-            {
-                var sb = new System.Text.StringBuilder();
-                sb.Append("TREE[" + tag + "] root=" + __instance.gameObject.name);
-                DumpNode(sb, __instance.transform as RectTransform, 0, 3);
-                FileLog(sb.ToString());
-            }
-            catch (Exception ex) { FileLog("ERR DumpTree: " + ex.Message); }
-        }
-        private static void DumpNode(System.Text.StringBuilder sb, RectTransform rt, int depth, int maxDepth)
-        {
-            // maxDepth counts from the screen root; DumpTree passes 3, so only four levels are
-            // listed.
-            if (rt == null || depth > maxDepth) return;
-            sb.Append(string.Format(" |{0}[{1} apY={2:F0} h={3:F0} worldY={4:F0}]",
-                new string('.', depth), rt.name, rt.anchoredPosition.y, rt.rect.height, rt.position.y));
-            foreach (Transform ch in rt)
-                DumpNode(sb, ch as RectTransform, depth + 1, maxDepth);
-        }
-
-        // ---------- Custom cornerstones: Fervent Worship / Divine Protection ----------
-        //
-        // Both are ATS_API HookedEffectModel assets obtained as cornerstones. Their
-        // effect is implemented by the villager loss prefixes below, which are gated
-        // on the cornerstone being active in the current save.
-
-        // stable mod-owned names
-        internal const string FC_WorshipBuilderName   = "WelroDex Fervent Worship";
-        internal const string FC_ProtectionBuilderName = "WelroDex Divine Protection";
-        private static string _fcWorshipEffectName;       // ATS_API HookedEffectModel name
-        private static string _fcProtectionEffectName;
-        private static HookedEffectModel _fcWorshipModel; // strong ref to the ATS_API HookedEffectModel asset
-        private static HookedEffectModel _fcProtectionModel;
-        private static bool _fcCornerstonesRegistered;    // ATS_API asset created this session
-        private static bool _fcCornerstonesFailed;        // hard-off (skip retry) if creation threw
-        // True only if the save genuinely has the corresponding perk ACTIVE
-        // (refreshed at each GameController.StartGame).
-        private static bool _fcWorshipActive;
-        private static bool _fcProtectionActive;
-
-        private const string PathGameContentServiceIsUnlocked = "IsUnlocked";
-
-        static bool _metaCampsCleaned = false;
-
         // ---------- Low-tier camps removed from the meta content and the shop ----------
         private static readonly string[] LowTierCampNames = new string[]
         {
@@ -197,21 +38,6 @@ namespace WelroDex
             "Primitive Fishing Hut",
         };
 
-        // ---------- Radial slot layout ----------
-        const float SlotRadius = 125f;
-
-        // ---------- Yearly progress suppression ----------
-        private static bool _suppressCycleYears;
-
-        // ---------- Drag placing of fertile soil spawners ----------
-        // While a spawner drag request is active, any empty field is a valid tile.
-        private static Eremite.Buildings.SpawnerModel ActiveDragSpawner;
-
-        // Max tiles spawned in ONE drag (safety valve).
-        private const int DragPlacingMaxTilesPerDrag = 400;
-
-        private const bool VerboseSpawnerDragDiagnostics = true;
-
         private static readonly string[] DragPlacingSpawnerNames = new string[] { "Biome Grass Spawner" };
 
         private static readonly string[] DragPlacingSpawnerDisplayKeywords = new string[]
@@ -219,40 +45,11 @@ namespace WelroDex
             "沃土", "肥沃", "Fertile Soil", "FertileSoil", "Fertile",
         };
 
-        // -----------------------------------------------------------------
-        // Town Hall (institution building). Build cost is in Wood; each recruit
-        // costs Amber and brings ONE villager of ANY race (chosen from a popup).
-        // -----------------------------------------------------------------
-        internal const string FC_TownHallBuilderName = "WelroDex Town Hall";
-        internal const string FC_TownHallCurrency = "[Valuable] Amber";      // recruit cost/currency
-        internal const string FC_TownHallCostGood = "[Mat Raw] Wood";          // good required to build
-        internal const int FC_TownHallPrice = 2;                           // 2 Amber per recruit
-        private const string FC_LookTemplateName = "Holy Temple";            // shape/icon template
-
-        internal static ATS_API.Buildings.InstitutionBuildingBuilder _fcTownHallBuilder;
-        internal static string _fcTownHallName;
-        private static bool _fcTownHallRegistered;
-        private static bool _fcTownHallFailed;
-        private static bool _fcTownHallPoolDone;
-        private static Eremite.Services.GameContentService _fcContentSvc;
-        private static bool _fcLookApplied;
-
-        private static int _hearthProductionLogBudget = 24;
-
-        private void Awake()
-        {
-            Instance = this;
-            FCConfig.Init(Config);
-            CreateCustomCornerstones();
-            CreateTownHall();
-            // Patches every Harmony-attributed method in Plugin, across all partial files; the
-            // cornerstones and Town Hall are registered first so the patches can rely on their
-            // names.
-            harmony = Harmony.CreateAndPatchAll(typeof(Plugin));
-            // Runs after the plugin's own patches are applied, sharing the same Harmony instance.
-            ApiSaveCompat.Install(harmony);
-            Instance.Logger.LogInfo("Plugin WelroDex is loaded!");
-        }
+        // ---------- Custom cornerstones: Fervent Worship / Divine Protection ----------
+        //
+        // Both are ATS_API HookedEffectModel assets obtained as cornerstones. Their
+        // effect is implemented by the villager loss prefixes below, which are gated
+        // on the cornerstone being active in the current save.
 
         // ---------- Custom cornerstones: registration (ATS_API HookedEffectBuilder) ----------
 
@@ -276,6 +73,8 @@ namespace WelroDex
                 _fcWorshipEffectName = _fcWorshipModel != null ? _fcWorshipModel.name : null;
                 _fcProtectionEffectName = _fcProtectionModel != null ? _fcProtectionModel.name : null;
 
+                // The flag is set only after both builders succeed. A throw in either one marks the
+                // whole registration as failed.
                 _fcCornerstonesRegistered = true;
                 Instance.Logger.LogInfo("FC CORNERSTONE registered: " + _fcWorshipEffectName + " / " + _fcProtectionEffectName);
             }
@@ -286,51 +85,12 @@ namespace WelroDex
             }
         }
 
-        private static ATS_API.Effects.HookedEffectBuilder CreateFerventWorship()
-        {
-            var b = new ATS_API.Effects.HookedEffectBuilder(
-                "WelroDex", FC_WorshipBuilderName,
-                FC_IconPath("fc_blue_dragon.png"));
-
-            b.SetPositive(true);
-            b.SetRarity(Eremite.Model.EffectRarity.Legendary);
-            // The argument 100 is passed as the cornerstone draw weight, and the draw limit of 1
-            // keeps each from appearing twice in one draw.
-            b.SetObtainedAsCornerstone(100);
-            b.SetAvailableInAllBiomesAndSeasons();
-            b.SetDrawLimit(1);
-            b.SetLabel("WelroDex", SystemLanguage.English);
-            b.SetLabel("\u68EE\u6797\u9020\u7269\u4E3B", SystemLanguage.ChineseSimplified);
-            b.SetDisplayName("WelroDex's Fervent Worship", SystemLanguage.English);
-            b.SetDescription("The settlers of this town worship the WelroDex with such fervor that they no longer wish to leave. Villagers never leave the settlement.", SystemLanguage.English);
-            b.SetDisplayName("\u68EE\u6797\u9020\u7269\u4E3B\u7684\u72c2\u70ed\u5d07\u62dc", SystemLanguage.ChineseSimplified);
-            b.SetDescription("\u5b9a\u5c45\u70b9\u7684\u5c45\u6c11\u5bf9\u68EE\u6797\u9020\u7269\u4E3B\u72c2\u70ed\u5d07\u62dc\uff0c\u56E0\u6B64\u4E0D\u4F1A\u60F3\u8981\u79BB\u5F00\u3002", SystemLanguage.ChineseSimplified);
-
-            return b;
-        }
-
-        private static ATS_API.Effects.HookedEffectBuilder CreateDivineProtection()
-        {
-            var b = new ATS_API.Effects.HookedEffectBuilder(
-                "WelroDex", FC_ProtectionBuilderName,
-                FC_IconPath("fc_gold_dragon.png"));
-
-            b.SetPositive(true);
-            b.SetRarity(Eremite.Model.EffectRarity.Legendary);
-            b.SetObtainedAsCornerstone(100);
-            b.SetAvailableInAllBiomesAndSeasons();
-            b.SetDrawLimit(1);
-            b.SetLabel("WelroDex", SystemLanguage.English);
-            b.SetLabel("\u68EE\u6797\u9020\u7269\u4E3B", SystemLanguage.ChineseSimplified);
-            b.SetDisplayName("WelroDex's Divine Protection", SystemLanguage.English);
-            b.SetDescription("The WelroDex watches over this town, so its settlers cannot die abnormally. Villagers never die from starvation, disease, events or assaults.", SystemLanguage.English);
-            b.SetDisplayName("森林造物主的神圣庇佑", SystemLanguage.ChineseSimplified);
-            b.SetDescription("森林造物主庇护着定居点的居民，因此定居点的居民不会异常死去。", SystemLanguage.ChineseSimplified);
-
-            return b;
-        }
-
         // Icons live next to the plugin assembly under the physical Assets folder.
+        /// <summary>
+        /// Returns the full path under an "Assets" folder beside the plugin assembly when the file
+        /// exists there. Otherwise, including when any IO call throws, it returns the bare file
+        /// name and leaves resolution to the icon loader.
+        /// </summary>
         private static string FC_IconPath(string fileName)
         {
             try
@@ -359,6 +119,11 @@ namespace WelroDex
             InjectCustomCornerstone(_fcProtectionModel, "protection");
         }
 
+        /// <summary>
+        /// A null model is ignored, and a model already in the save state is not applied again, so
+        /// repeated injection cannot stack it. A failed Apply is logged, not rethrown, so the
+        /// second cornerstone is still tried.
+        /// </summary>
         private static void InjectCustomCornerstone(HookedEffectModel model, string tag)
         {
             if (model == null) return;
@@ -381,6 +146,8 @@ namespace WelroDex
         /// <summary>
         /// Refresh real active flags from state after each GameController.StartGame.
         /// Gates the villager loss prefixes below. NO state mutation.
+        /// The loss prefixes read only these cached flags, so blocking changes only when this
+        /// refresh runs, not when the effect state itself changes.
         /// </summary>
         internal static void SyncCustomCornerstoneFlags()
         {
@@ -393,6 +160,9 @@ namespace WelroDex
         /// <summary>
         /// Is this effect (by name) active in the current save?
         /// Checks the perks dictionary and the active / pending hooked effects.
+        /// Looks in three places: the perk dictionary, active hooked effects, and hooked effects
+        /// still queued in toAdd. An effect applied but not yet processed therefore counts as
+        /// applied. An empty name, a missing service or any exception gives false.
         /// </summary>
         internal static bool FC_IsAlreadyApplied(string effectName)
         {
@@ -435,20 +205,17 @@ namespace WelroDex
 
         // Fervent Worship: villagers never leave. Divine Protection: villagers never die.
         // Both only apply when the save has the corresponding cornerstone active.
+        /// <summary>
+        /// Prefix on the exact Die overload named by its parameter list; __0 binds to the first
+        /// argument by position. Returning false skips the original, so the villager is not removed
+        /// at all.
+        /// </summary>
         [HarmonyPatch(typeof(Villager), "Die", new Type[] { typeof(VillagerLossType), typeof(string), typeof(bool), typeof(float), typeof(Eremite.Model.Sound.SoundModel) })]
         [HarmonyPrefix]
         private static bool FC_BlockVillagerLoss(VillagerLossType __0)
         {
             // Returning false skips the original Die, so the villager stays; __0 is the loss type,
             // first parameter.
-            return FC_ShouldAllowLoss(__0);
-        }
-
-        [HarmonyPatch(typeof(Villager), "DieAsync", new Type[] { typeof(VillagerLossType), typeof(string), typeof(bool), typeof(float), typeof(Eremite.Model.Sound.SoundModel) })]
-        [HarmonyPrefix]
-        private static bool FC_BlockVillagerLossAsync(VillagerLossType __0)
-        {
-            // DieAsync is guarded separately so the async path cannot bypass the block.
             return FC_ShouldAllowLoss(__0);
         }
 
@@ -469,33 +236,11 @@ namespace WelroDex
             return true;
         }
 
-        // ---------- Embark: preparation points and picks ----------
-        [HarmonyPatch(typeof(Eremite.Controller.MainController), "OnServicesReady")]
-        [HarmonyPostfix]
-        private static void SetStartingPreparationPoints()
-        {
-            try
-            {
-                var settings = MainController.Instance.Settings;
-                if (settings == null || settings.embarkConfig == null)
-                {
-                    Instance.Logger.LogError("Could not find embarkConfig to change starting preparation points!");
-                    return;
-                }
-
-                int n = FCConfig.EmbarkPreparationPoints.Value;
-                // Overwrites the base value each time services become ready; the config value
-                // replaces, not adds to, the game default.
-                settings.embarkConfig.preparationPoints = n;
-            }
-            catch (Exception ex)
-            {
-                Instance.Logger.LogError("Failed to change starting preparation points: " + ex.Message);
-            }
-        }
-
         // Right before BuildingsPickScreen.Show(state) executes:
         // raise maxInOffer so more buildings can be picked.
+        /// <summary>
+        /// Runs as a prefix so the cap is set before Show fills the offer slots.
+        /// </summary>
         [HarmonyPatch(typeof(Eremite.View.Menu.Pick.BuildingsPickScreen), "Show")]
         [HarmonyPrefix]
         private static void ExpandStartingPicks(Eremite.View.Menu.Pick.BuildingsPickScreen __instance)
@@ -507,6 +252,10 @@ namespace WelroDex
         /// <summary>
         /// True if the embark effect unlocks a gathering / farming building, either
         /// through its building effect model or a "... Blueprint" name.
+        /// First resolves the name as a building effect and tests its building. Failing that, it
+        /// strips a blueprint suffix and looks up the remainder as a building: "Herb Farm
+        /// Blueprint" tries "Herb Farm". Lookup exceptions are swallowed, and such names count as
+        /// not matching.
         /// </summary>
         private static bool IsGatherOrFarmEffect(string effectName)
         {
@@ -548,6 +297,8 @@ namespace WelroDex
 
         /// <summary>
         /// Auto-unlocked buildings are removed from the embark building options.
+        /// Drops embark building choices that will be auto-unlocked anyway, so picks are not spent
+        /// on them.
         /// </summary>
         [HarmonyPatch(typeof(Eremite.Services.MetaStateService), "CreateEmbarkBonuses")]
         [HarmonyPostfix]
@@ -636,65 +387,13 @@ namespace WelroDex
             "Homestead",
         };
 
-        private static bool IsQueryOnlyUnlock(Eremite.Buildings.BuildingModel b)
-        {
-            if (b == null) return false;
-            string name = b.Name ?? "";
-            foreach (var n in QueryOnlyUnlockNames)
-                if (string.Equals(name, n, StringComparison.Ordinal)) return true;
-            return false;
-        }
-
-        /// <summary>
-        /// Null counts as denied, so a missing model is never offered or auto-unlocked.
-        /// </summary>
-        private static bool IsDeniedBuilding(Eremite.Buildings.BuildingModel b)
-        {
-            if (b == null) return true;
-            string name = b.Name ?? "";
-            foreach (var n in NonShopBuildingNames)
-                if (string.Equals(name, n, StringComparison.Ordinal)) return true;
-            // Prefix and suffix matches are ordinal, so case must match exactly.
-            if (name.StartsWith("Ruined", System.StringComparison.Ordinal)) return true;
-            if (name.EndsWith("(no reward)", System.StringComparison.Ordinal)) return true; // no reward variants
-            return false;
-        }
-
-        private static bool IsAutoUnlockCandidate(Eremite.Buildings.BuildingModel b)
-        {
-            if (b == null) return false;
-            if (IsDeniedBuilding(b)) return false;
-            // The grass biome spawner is always unlocked from the start.
-            if (b.Name == "Biome Grass Spawner") return true;
-            return IsGatherOrFarm(b) || IsPlantingByDisplayName(b);
-        }
-
-        // Denied buildings are hidden from the shop; query-only unlocks stay visible to the native check.
-        [HarmonyPatch(typeof(Eremite.Services.ConstructionService), "ShouldShowInShop")]
-        [HarmonyPrefix]
-        private static bool HideNonShopBuildings(Eremite.Buildings.BuildingModel __0, ref bool __result)
-        {
-            try
-            {
-                if (__0 == null) return true;
-                // Query-only unlocks return before the deny check, though they also appear in
-                // NonShopBuildingNames; the native check then decides.
-                if (IsQueryOnlyUnlock(__0)) return true;
-                if (IsDeniedBuilding(__0))
-                {
-                    // Skips the original and later prefixes see __result false; the Town Hall
-                    // postfix can still turn it back to true.
-                    __result = false;
-                    return false;
-                }
-            }
-            catch { }
-            return true;
-        }
-
         /// <summary>
         /// On content loading: create the Town Hall if needed, add query-only unlocks
         /// to the content state and put the Town Hall into the building pool.
+        /// Postfix on content loading. Town hall creation is attempted until it has either
+        /// registered or failed. Query-only names are added to the unlocked list only if the
+        /// settings define them. CacheProperties is rerun only when something was added, so cached
+        /// data matches the list.
         /// </summary>
         [HarmonyPatch(typeof(Eremite.Services.GameContentService), "OnLoading")]
         [HarmonyPostfix]
@@ -736,6 +435,8 @@ namespace WelroDex
 
         /// <summary>
         /// Remove duplicate names in place, keeping the first occurrence.
+        /// Removes duplicates in place while keeping the first occurrence and dropping nulls, using
+        /// ordinal comparison. For example, [A, B, A, null, C] becomes [A, B, C].
         /// </summary>
         private static void DedupeNames(System.Collections.Generic.List<string> list)
         {
@@ -754,64 +455,10 @@ namespace WelroDex
             if (w < list.Count) list.RemoveRange(w, list.Count - w);
         }
 
-        /// <summary>Adds gathering, farming and planting buildings to the unlocked and essential meta content.</summary>
-        [HarmonyPatch(typeof(Eremite.Services.MetaPerksService), "GetBasePreparationPoints")]
-        [HarmonyPrefix]
-        private static void AddAutoUnlockedBuildings()
-        {
-            try
-            {
-                var content = Eremite.MB.MetaStateService.Content;
-                if (content == null)
-                {
-                    Instance.Logger.LogError("FC AUTOUNLOCK: Content is null, skip.");
-                    return;
-                }
-                var settings = Eremite.Controller.MainController.Instance.Settings;
-                var added = new System.Collections.Generic.List<string>();
-
-                // Remove duplicate entries left in older saves.
-                int dupRemoved = 0;
-                // Duplicates are removed before adding, so counts and Contains checks below work
-                // on clean lists.
-                if (content.buildings != null) { int before = content.buildings.Count; DedupeNames(content.buildings); dupRemoved += before - content.buildings.Count; }
-                if (content.essentialBuildings != null) { int before = content.essentialBuildings.Count; DedupeNames(content.essentialBuildings); dupRemoved += before - content.essentialBuildings.Count; }
-                if (dupRemoved > 0)
-                    LogDebug($"FC AUTOUNLOCK: removed {dupRemoved} duplicate building entries.");
-
-                var toUnlock = new System.Collections.Generic.List<string>();
-                if (settings != null && settings.Buildings != null)
-                {
-                    foreach (var b in settings.Buildings)
-                    {
-                        if (b == null) continue;
-                        if (string.IsNullOrEmpty(b.Name)) continue;
-                        if (IsAutoUnlockCandidate(b))
-                            toUnlock.Add(b.Name);
-                    }
-                }
-                foreach (var n in toUnlock)
-                {
-                    // buildings and essentialBuildings are updated independently; "added" counts
-                    // only new essential entries.
-                    if (!content.buildings.Contains(n))
-                    {
-                        content.buildings.Add(n);
-                    }
-                    if (!content.essentialBuildings.Contains(n))
-                    {
-                        content.essentialBuildings.Add(n);
-                        added.Add(n);
-                    }
-                }
-                LogDebug($"FC AUTOUNLOCK (new game): buildings +{toUnlock.Count}, essential +{added.Count}");
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR AddAutoUnlockedBuildings: " + e.Message); }
-        }
-
         /// <summary>
         /// Makes the Town Hall, query-only unlocks and gathering / farming / planting /
         /// advanced buildings report as unlocked.
+        /// Only turns false into true, so no unlock the game grants is ever revoked.
         /// </summary>
         [HarmonyPatch(typeof(Eremite.Services.GameContentService), nameof(GameContentService.IsUnlocked))]
         [HarmonyPostfix]
@@ -828,27 +475,11 @@ namespace WelroDex
             catch { }
         }
 
-        private static bool IsAutoUnlocked(Eremite.Buildings.BuildingModel b)
-        {
-            if (b == null) return false;
-            // The Town Hall and query-only unlocks are checked before the deny list, so they win
-            // even if their names are denied.
-            if (FC_IsTownHall(b)) return true;
-            if (IsQueryOnlyUnlock(b)) return true;
-            if (IsDeniedBuilding(b)) return false;
-            if (b.Name == "Biome Grass Spawner") return true;
-            if (IsGatherOrFarm(b) || IsPlantingByDisplayName(b)) return true;
-
-            string dn = null;
-            try { dn = b.displayName != null ? b.displayName.Text : null; } catch { }
-            string low = (dn ?? "").ToLowerInvariant();
-            // Any building whose display name contains "advanced" or its Chinese form is treated
-            // as unlocked.
-            if (low.Contains("高级") || low.Contains("advanced")) return true;
-            return false;
-        }
-
         // Free upgrades: upgradable buildings need no goods to upgrade and none are removed.
+        /// <summary>
+        /// For buildings IsFreeUpgradeBuilding selects, the goods check is skipped and always
+        /// reports the goods as available.
+        /// </summary>
         [HarmonyPatch(typeof(UpgradableBuilding), nameof(UpgradableBuilding.AllGoodsAvailableFor))]
         [HarmonyPrefix]
         private static bool FreeUpgrade_AllGoodsAvailableFor(UpgradableBuilding __instance, ref bool __result)
@@ -858,10 +489,6 @@ namespace WelroDex
             if (IsFreeUpgradeBuilding(__instance)) { __result = true; return false; }
             return true;
         }
-        [HarmonyPatch(typeof(UpgradableBuilding), nameof(UpgradableBuilding.RemoveGoods))]
-        [HarmonyPrefix]
-        private static bool FreeUpgrade_RemoveGoods(UpgradableBuilding __instance, int __0, System.Func<int, bool> __1)
-        { if (IsFreeUpgradeBuilding(__instance)) return false; return true; }
 
         /// <summary>
         /// Hide the required goods area of the upgrade panel for free-upgrade buildings.
@@ -884,89 +511,9 @@ namespace WelroDex
             catch (Exception ex) { Instance.Logger.LogError("FC UPGRADE-PANEL: " + ex.Message); }
         }
 
-        [HarmonyPatch(typeof(UpgradableBuilding), nameof(UpgradableBuilding.CanUpgrade))]
-        [HarmonyPrefix]
-        private static bool FreeUpgrade_CanUpgrade(UpgradableBuilding __instance, ref bool __result)
-        { if (IsFreeUpgradeBuilding(__instance)) { __result = true; return false; } return true; }
-
-        // The panel refresh re-shows the goods area; hide it again.
-        [HarmonyPatch(typeof(BuildingUpgradesPanel), "UpdateContent")]
-        [HarmonyPostfix]
-        private static void FreeUpgrade_UpdateContent(BuildingUpgradesPanel __instance)
-        {
-            try
-            {
-                var fb = AccessTools.Field(typeof(BuildingUpgradesPanel), "building");
-                var building = fb != null ? fb.GetValue(__instance) as UpgradableBuilding : null;
-                if (!IsFreeUpgradeBuilding(building)) return;
-                HideGoodsArea(__instance);
-            }
-            catch { }
-        }
-
-        // Rainpunk unlock: strip the price in parentheses from the unlock counter text.
-        [HarmonyPatch(typeof(Eremite.Buildings.UI.Rainpunk.BuildingRainpunkPanel), nameof(Eremite.Buildings.UI.Rainpunk.BuildingRainpunkPanel.SetUpUnlockPrice))]
-        [HarmonyPostfix]
-        private static void StripRainpunkUnlockPrice(Eremite.Buildings.UI.Rainpunk.BuildingRainpunkPanel __instance)
-        {
-            try
-            {
-                var tmp = __instance.unlockCounter;
-                if (tmp == null) return;
-                string t = tmp.text ?? "";
-                // Text from the first "(" or full-width "（" onward is cut, e.g. "Unlock (3 Parts)"
-                // becomes "Unlock".
-                int p = t.IndexOf('(');
-                if (p < 0) p = t.IndexOf('（');
-                if (p >= 0) tmp.text = t.Substring(0, p).TrimEnd();
-            }
-            catch (System.Exception ex) { Instance.Logger.LogError("FC STRIP-RAINPUNK-PRICE: " + ex.Message); }
-        }
-
-        // Hide the goods layout and the "no goods" text of the upgrade panel.
-        private static void HideGoodsArea(BuildingUpgradesPanel panel)
-        {
-            var fld = typeof(BuildingUpgradesPanel);
-            var layout = AccessTools.Field(fld, "goodsLayout")?.GetValue(panel) as UnityEngine.Component;
-            var noGoods = AccessTools.Field(fld, "noGoodsText")?.GetValue(panel) as UnityEngine.GameObject;
-            // Only active objects are switched off, avoiding needless SetActive calls on each
-            // refresh.
-            if (layout != null && layout.gameObject.activeSelf) layout.gameObject.SetActive(false);
-            if (noGoods != null && noGoods.activeSelf) noGoods.SetActive(false);
-        }
-
-        [HarmonyPatch(typeof(Eremite.Buildings.Workshop), "UnlockRainpunk")]
-        [HarmonyPrefix]
-        private static bool FreeRainpunkUnlock(Eremite.Buildings.Workshop __instance)
-        {
-            // Unlock rainpunk for free: set the state flag and raise the blackboard event
-            // instead of running the native (paid) unlock.
-            try
-            {
-                // The state flag is set before the event so listeners see the workshop already
-                // unlocked.
-                __instance.state.rainpunkUnlocked = true;
-                var bb = Eremite.GameMB.GameBlackboardService;
-                if (bb != null)
-                {
-                    var t = bb.GetType();
-                    var _onRpU = AccessTools.Property(t, "OnRainpunkUnlocked")?.GetValue(bb);
-                    if (_onRpU != null)
-                        AccessTools.Method(_onRpU.GetType(), "OnNext", new[] { typeof(Eremite.Buildings.Workshop) })?.Invoke(_onRpU, new object[] { __instance });
-                }
-                // Returning false skips the native unlock and its payment.
-                return false;
-            }
-            catch (System.Exception ex)
-            {
-                Instance.Logger.LogError("FC FREE-RAINPUNK: " + ex.Message);
-                // On any error the native unlock runs instead.
-                return true;
-            }
-        }
-
         // ---------------------------------------------------------------
         // Upgrade diagnostics: pipes in storage before and after an upgrade click.
+        // ---- Pipes diagnostics ----
         [HarmonyPatch(typeof(BuildingUpgradesPanel), "UpgradeClicked")]
         [HarmonyPrefix]
         private static void Diag_PipesBeforeUpgrade()
@@ -983,126 +530,20 @@ namespace WelroDex
             catch { }
         }
 
-        private static string PipeAmount()
-        {
-            try { var s = Eremite.GameMB.StorageService; return s == null ? "?" : s.GetAmount("Pipes").ToString(); }
-            catch { return "?"; }
-        }
-
         // Every upgradable building upgrades without resources.
         private static bool IsFreeUpgradeBuilding(UpgradableBuilding b)
         {
             // Every non-null upgradable building counts, so all upgrade-cost patches apply
             // everywhere.
+            // Null returns false, so the reflection-based panel hooks fall through when the
+            // building can't be read. Every other building qualifies.
             return b != null;
         }
 
-        // After a house upgrade, apply the same upgrade to every other house of the same model.
-        [HarmonyPatch(typeof(UpgradableBuilding), "Upgrade")]
-        [HarmonyPostfix]
-        private static void FreeUpgrade_SyncUpgrade(UpgradableBuilding __instance, int __0, int __1)
-        {
-            try
-            {
-                var house = __instance as House;
-                if (house == null) return;
-                var model = house.BuildingModel;
-                if (model == null) return;
-                var houses = Eremite.GameMB.BuildingsService.Houses;
-                if (houses == null) return;
-
-                // Other houses get the upgrade through the game's own grant and level methods,
-                // invoked by reflection, so no goods are charged.
-                var grant = AccessTools.Method(typeof(UpgradableBuilding), "GrantUpgrade");
-                var rise = AccessTools.Method(typeof(UpgradableBuilding), "RiseLevel");
-                foreach (var kv in houses)
-                {
-                    var other = kv.Value;
-                    // The source house is skipped since it was already upgraded by the original
-                    // call.
-                    if (other == null || other == house) continue;
-                    if (other.BuildingModel != model) continue;
-                    // Houses at max level are skipped so RiseLevel never goes past the top.
-                    if (other.IsMaxLevelReached()) continue;
-                    grant?.Invoke(other, new object[] { __0, __1 });
-                    rise?.Invoke(other, null);
-                }
-            }
-            catch (Exception ex) { Instance.Logger.LogError("FC SYNC-UPGRADE: " + ex.Message); }
-        }
-
-        // ---------- Hearth: max HP, decoration resistance, production boost ----------
-        [HarmonyPatch(typeof(EffectsService), "GetHearthMaxHP")]
-        [HarmonyPostfix]
-        private static void WelroDex_HearthMaxHP_X10(EffectsService __instance, ref int __result)
-        {
-            try
-            {
-                var settings = MainController.Instance.Settings;
-                if (settings == null) return;
-                int baseHp = settings.blightConfig.hearthBaseHP;
-                var effects = __instance.Effects;
-                if (effects == null) return;
-                int bonusHp = effects.hearthBonusHP;
-                int decorationHp = 0;
-                if (FCConfig.EnableDecorationResistance.Value)
-                {
-                    try
-                    {
-                        var bs = Eremite.GameMB.BuildingsService;
-                        if (bs != null && bs.Decorations != null)
-                        {
-                            foreach (var kv in bs.Decorations)
-                            {
-                                var deco = kv.Value;
-                                if (deco == null) continue;
-                                var model = deco.BuildingModel as DecorationModel;
-                                if (model == null) continue;
-                                // Tile count is at least 1; e.g. a 2x2 decoration with 5 per tile
-                                // adds 20 HP.
-                                int tiles = Mathf.Max(1, model.size.x * model.size.y);
-                                int perTile = FCConfig.DecorationGreenPerTile.Value;
-                                if (model.tier != null)
-                                {
-                                    // Tier order 1 is blue, 2 is gold, anything else green.
-                                    switch (model.tier.order)
-                                    {
-                                        case 1: perTile = FCConfig.DecorationBluePerTile.Value; break;
-                                        case 2: perTile = FCConfig.DecorationGoldPerTile.Value; break;
-                                        default: perTile = FCConfig.DecorationGreenPerTile.Value; break;
-                                    }
-                                }
-                                decorationHp += tiles * perTile;
-                            }
-                        }
-                    }
-                    catch (Exception) { }
-                }
-                // Replaces the game's HP entirely: e.g. base 100, bonus 20, multiplier 3,
-                // decorations 40 gives 200; never below 1.
-                __result = Mathf.Max(1, baseHp + bonusHp * FCConfig.HearthUpgradeBonusMultiplier.Value + decorationHp);
-            }
-            catch (Exception) { }
-        }
-
-        [HarmonyPatch(typeof(ProductionCalculator), "GetProductionFactor")]
-        [HarmonyPostfix]
-        private static void HearthBoostPrimaryProduction(Building __0, ref float __result)
-        {
-            try
-            {
-                // A factor of zero or less is left alone so stopped production stays stopped.
-                if (__result <= 0f) return;
-                if (!IsPrimaryGoodProducer(__0)) return;
-                int multiplier = GetHearthProductionMultiplier();
-                if (multiplier <= 1) return;
-                // Multiplies the existing factor, e.g. 1.5 at level 2 with x4 becomes 6.
-                __result *= multiplier;
-                DebugLogProduction(__0, multiplier);
-            }
-            catch (Exception) { }
-        }
-
+        /// <summary>
+        /// This is compiled away unless DEBUG is defined, so release builds never consume the log
+        /// budget.
+        /// </summary>
         [System.Diagnostics.Conditional("DEBUG")]
         private static void DebugLogProduction(Building building, int multiplier)
         {
@@ -1112,26 +553,14 @@ namespace WelroDex
             LogDebug("FC HEARTH production x" + multiplier + " for " + (building != null ? building.name : "null"));
         }
 
-        private static bool IsPrimaryGoodProducer(Building building)
-        {
-            if (building == null) return false;
-            return building is Camp || building is GathererHut || building is FishingHut || building is Farm || building is RainCatcher;
-        }
-
-        private static int GetHearthProductionMultiplier()
-        {
-            int level = GetAncientHearthLevel();
-            if (level >= 3) return FCConfig.HearthLevel3ProductionMultiplier.Value;
-            if (level == 2) return FCConfig.HearthLevel2ProductionMultiplier.Value;
-            return FCConfig.HearthLevel1ProductionMultiplier.Value;
-        }
-
         private static int GetAncientHearthLevel()
         {
             try
             {
                 var bs = Eremite.GameMB.BuildingsService;
                 if (bs == null) return 1;
+                // The main hearth wins. Without one, the highest level among all hearths is used,
+                // and every path returns at least 1.
                 var main = bs.GetMainHearth();
                 // The main hearth's level is used when present; other hearths are consulted only
                 // without it.
@@ -1150,117 +579,6 @@ namespace WelroDex
                 return Mathf.Max(1, best);
             }
             catch { return 1; }
-        }
-
-        // ---------- Decorations add resolve ----------
-        [HarmonyPatch(typeof(ResolveService), "GetResolveFor")]
-        [HarmonyPostfix]
-        private static void DecorationResolveBonus(ref float __result)
-        {
-            try
-            {
-                int bonus = GetDecorationResolveBonus();
-                // A total of zero or below adds nothing; the bonus is added to every resolve
-                // query.
-                if (bonus > 0) __result += bonus;
-            }
-            catch (Exception) { }
-        }
-
-        private static int GetDecorationResolveBonus()
-        {
-            try
-            {
-                var bs = Eremite.GameMB.BuildingsService;
-                if (bs == null || bs.Decorations == null) return 0;
-                int total = 0;
-                foreach (var kv in bs.Decorations)
-                {
-                    var deco = kv.Value;
-                    if (deco == null) continue;
-                    var model = deco.BuildingModel as DecorationModel;
-                    if (model == null) continue;
-                    int tiles = Mathf.Max(1, model.size.x * model.size.y);
-                    int perTile = FCConfig.DecorationGreenResolvePerTile.Value;
-                    if (model.tier != null)
-                    {
-                        switch (model.tier.order)
-                        {
-                            case 1: perTile = FCConfig.DecorationBlueResolvePerTile.Value; break;
-                            case 2: perTile = FCConfig.DecorationGoldResolvePerTile.Value; break;
-                            default: perTile = FCConfig.DecorationGreenResolvePerTile.Value; break;
-                        }
-                    }
-                    total += tiles * perTile;
-                }
-                return total;
-            }
-            catch { return 0; }
-        }
-
-        // ---------- House capacity ----------
-        [HarmonyPatch(typeof(EffectsService), "GetHouseCapacity", new Type[] { typeof(House) })]
-        [HarmonyPostfix]
-        private static void GetHouseCapacity_House_Postfix(ref int __result)
-        {
-            // Applies to both overloads, so capacity shown and capacity used agree.
-            __result *= FCConfig.HouseCapacityMultiplier.Value;
-        }
-
-        [HarmonyPatch(typeof(EffectsService), "GetHouseCapacity", new Type[] { typeof(HouseModel) })]
-        [HarmonyPostfix]
-        private static void GetHouseCapacity_HouseModel_Postfix(ref int __result)
-        {
-            __result *= FCConfig.HouseCapacityMultiplier.Value;
-        }
-
-        // ---------- Low-tier camps ----------
-        [HarmonyPatch(typeof(Eremite.Services.MetaPerksService), "GetBasePreparationPoints")]
-        [HarmonyPrefix]
-        private static void RemoveLowTierCampsFromMetaContent()
-        {
-            try
-            {
-                var content = Eremite.MB.MetaStateService.Content;
-                if (content == null || content.buildings == null) return;
-                int removed = 0;
-                foreach (var lc in LowTierCampNames)
-                {
-                    if (content.essentialBuildings != null)
-                    {
-                        // Removes every copy, not only the first, so duplicates in old saves are
-                        // cleared too.
-                        while (content.essentialBuildings.Contains(lc)) { content.essentialBuildings.Remove(lc); removed++; }
-                    }
-                }
-                if (removed > 0 || !_metaCampsCleaned)
-                    _metaCampsCleaned = true;
-            }
-            catch (Exception) { }
-        }
-
-        [HarmonyPatch(typeof(Eremite.Services.ConstructionService), "ShouldShowInShop")]
-        [HarmonyPrefix]
-        private static bool HideLowTierCampsFromShop(BuildingModel __0, ref bool __result)
-        {
-            try
-            {
-                if (__0 != null && IsLowTierCamp(__0.Name))
-                {
-                    __result = false;
-                    return false;
-                }
-            }
-            catch { }
-            return true;
-        }
-
-        private static bool IsLowTierCamp(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return false;
-            foreach (var c in LowTierCampNames)
-                if (name == c) return true;
-            return false;
         }
 
         // ---------- Defeats leave no trace ----------
@@ -1447,81 +765,6 @@ namespace WelroDex
                 __result = false;
             }
             return false;
-        }
-
-        // ---------- Trade routes ----------
-        [HarmonyPatch(typeof(EffectsService), "GetTradeRoutesAmount")]
-        [HarmonyPostfix]
-        private static void TradeRoutesLimitRaise(ref int __result)
-        {
-            int max = FCConfig.MaxTradeRoutes.Value;
-            // Raises the limit to the configured value but never lowers a higher native value.
-            if (__result < max) __result = max;
-        }
-
-        internal sealed class SpawnerGroupRequest : GroupRequest
-        {
-            private readonly SpawnerModel _model;
-
-            public SpawnerGroupRequest(SpawnerModel model, IConstructionPlanner planner, Action onFinished)
-                : base(planner, onFinished)
-            {
-                _model = model;
-            }
-
-            public override BuildingModel Model
-            {
-                get { return _model; }
-            }
-
-            public override void Spawn(List<Vector2Int> positions)
-            {
-                int placed = 0;
-                if (positions != null)
-                {
-                    foreach (var pos in positions)
-                    {
-                        // At most 400 spawners per drag; extra positions are ignored.
-                        if (placed >= DragPlacingMaxTilesPerDrag) break;
-                        Spawner spawner = null;
-                        try
-                        {
-                            // Tiles filled since the drag started are skipped, so no two spawners
-                            // share a field.
-                            if (!Eremite.GameMB.MapService.IsFieldEmpty(pos)) continue;
-                            spawner = Instantiate<Spawner>(_model.prefab);
-                            if (spawner == null) continue;
-                            // Each spawner gets a fresh unique id and the normal construction
-                            // cost.
-                            spawner.SetUp(_model, new SpawnerState(_model, Eremite.GameMB.StateService.GetUniqueId(), 0,
-                                Eremite.GameMB.ConstructionService.GetConstructionCostFor(_model)));
-                            spawner.SetPosition(pos.ToWorld());
-                            spawner.ManualPlacingFinished();
-                            placed++;
-                        }
-                        catch (Exception)
-                        {
-                            // A spawner that fails midway is destroyed so no half-set-up object
-                            // stays on the map.
-                            try
-                            {
-                                if (spawner != null && spawner.gameObject != null)
-                                    UnityEngine.Object.Destroy(spawner.gameObject);
-                            }
-                            catch { }
-                        }
-                    }
-                }
-                // The placement sound plays once per drag and only if something was placed.
-                if (placed > 0)
-                {
-                    try
-                    {
-                        Serviceable.SoundsManager.PlaySoundEffect(Serviceable.Sounds.BuildingPlaced);
-                    }
-                    catch { }
-                }
-            }
         }
     }
 }

@@ -282,37 +282,7 @@ namespace WelroDex
             RetryTownHallPoolInjection();
         }
 
-        /// <summary>
-        /// Copy the template's prefab and icon onto the registered Town Hall model once.
-        /// </summary>
-        private static void ApplyTownHallLookOnce()
-        {
-            if (!_fcTownHallRegistered || _fcLookApplied) return;
-            try
-            {
-                var settings = MainController.Instance != null ? MainController.Instance.Settings : null;
-                if (settings == null || string.IsNullOrEmpty(_fcTownHallName)) return;
-                var town = settings.GetBuilding(_fcTownHallName) as InstitutionModel;
-                if (town == null) return;
-                var template = FC_FindLookTemplate();
-                if (template == null) return;
-
-                // With no template prefab the look is marked done and the default model stays.
-                if (template.prefab == null)
-                {
-                    // nothing to copy; do not retry
-                    _fcLookApplied = true;
-                    return;
-                }
-
-                if (template.icon != null) town.icon = template.icon;
-                town.prefab = template.prefab;
-
-                _fcLookApplied = true;
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR ApplyTownHallLookOnce: " + e); }
-        }
-
+        // 再试一次池注入
         /// <summary>
         /// Retry the pool injection until it succeeds.
         /// </summary>
@@ -334,42 +304,7 @@ namespace WelroDex
             catch { }
         }
 
-        // -------------- Town Hall recruit flow --------------
-
-        // Opening the Town Hall's panel shows the recruit popup; other panels feed the diagnostic dump.
-        [HarmonyPatch(typeof(BuildingPanel), "SetUpBuilding")]
-        [HarmonyPostfix]
-        private static void AfterSetUpBuilding(BuildingPanel __instance, Building __0)
-        {
-            try
-            {
-                var building = __0;
-                if (building == null) return;
-                // Any other building's panel only feeds the one-time diagnostic dump.
-                if (!FC_IsTownHall(building.UpgradableModel))
-                {
-                    DumpNativePanelOnce(__instance != null ? __instance.transform : null);
-                    return;
-                }
-                TownHallUI.Show();
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR AfterSetUpBuilding: " + e.Message); }
-        }
-
-        /// <summary>
-        /// Current Amber stock in the city main stockpile (shown on the picker).
-        /// </summary>
-        internal static int FC_AmberAmount()
-        {
-            try
-            {
-                var storage = Serviceable.StorageService as StorageService;
-                if (storage == null || storage.Main == null) return 0;
-                return storage.Main.Goods.GetAmount(FC_TownHallCurrency);
-            }
-            catch { return 0; }
-        }
-
+        // 消耗琥珀 + 生成该种族村民
         /// <summary>
         /// Pay the Amber price and spawn one villager of the given race.
         /// Returns a status text for the popup.
@@ -383,6 +318,8 @@ namespace WelroDex
                 if (storage == null || storage.Main == null) return "仓库不可用 / warehouse unavailable";
                 var goods = storage.Main.Goods;
                 // Checked before removing so the stock never goes below zero.
+                // One recruit costs 2 Amber, checked before removal. For example, 5 Amber leaves 3
+                // after a successful recruit.
                 if (!goods.Contains(FC_TownHallCurrency, FC_TownHallPrice)) return "琥珀不足 / not enough Amber";
                 goods.Remove(FC_TownHallCurrency, FC_TownHallPrice);
 
@@ -394,6 +331,7 @@ namespace WelroDex
                     goods.Add(FC_TownHallCurrency, FC_TownHallPrice);
                     return "居民服务不可用 / villager service unavailable";
                 }
+                // A null villager is treated as a failed spawn and refunded in the same way.
                 if (villagers.SpawnNewVillager(race) == null)
                 {
                     goods.Add(FC_TownHallCurrency, FC_TownHallPrice);
@@ -401,6 +339,8 @@ namespace WelroDex
                 }
 
                 string dn = null;
+                // Reading the localized text can throw. In that case, or when there is no display
+                // name, the asset name is shown.
                 try { dn = race.displayName != null ? race.displayName.Text : race.name; } catch { }
                 return "+1 " + (dn ?? race.name);
             }
@@ -411,52 +351,7 @@ namespace WelroDex
             }
         }
 
-        /// <summary>
-        /// Active races ordered by their order value.
-        /// </summary>
-        internal static List<RaceModel> FC_PlayableRaces()
-        {
-            var result = new List<RaceModel>();
-            try
-            {
-                var settings = MainController.Instance != null ? MainController.Instance.Settings : null;
-                if (settings == null || settings.Races == null) return result;
-                foreach (var race in settings.Races)
-                {
-                    if (race == null || !race.isActive) continue;
-                    result.Add(race);
-                }
-                // Sorted by order value so the popup lists races in a stable order.
-                result.Sort((a, b) => a.order.CompareTo(b.order));
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR FC_PlayableRaces: " + e.Message); }
-            return result;
-        }
-
-        /// <summary>
-        /// The Town Hall is recognised by its registered name or by its display name.
-        /// </summary>
-        internal static bool FC_IsTownHall(BuildingModel b)
-        {
-            if (b == null) return false;
-            try
-            {
-                string key = b.Name ?? b.name;
-                if (!string.IsNullOrEmpty(_fcTownHallName) && string.Equals(key, _fcTownHallName, StringComparison.Ordinal))
-                    return true;
-                string dn = null;
-                try { dn = b.displayName != null ? b.displayName.Text : null; } catch { }
-                if (!string.IsNullOrEmpty(dn))
-                {
-                    // Display name match lets the check still work if the registered key changed;
-                    // any building named "Town Hall" also matches.
-                    if (dn.Contains("Town Hall") || dn.Contains("城镇大厅")) return true;
-                }
-            }
-            catch { }
-            return false;
-        }
-
+        // 自动探测真实构造名
         /// <summary>
         /// Make sure _fcTownHallName is the key under which the settings hold the Town Hall;
         /// otherwise look it up by display name.
@@ -467,6 +362,8 @@ namespace WelroDex
             {
                 var settings = MainController.Instance != null ? MainController.Instance.Settings : null;
                 if (settings == null || settings.Buildings == null) return;
+                // A name that still resolves is kept. Otherwise the first matching building in
+                // Settings.Buildings order becomes the name.
                 // Case 1: the registered name is already known to the settings
                 if (!string.IsNullOrEmpty(_fcTownHallName) && settings.GetBuilding(_fcTownHallName) != null) { return; }
                 // Case 2: scan settings.Buildings for the Town Hall
@@ -482,118 +379,11 @@ namespace WelroDex
             catch (Exception e) { Instance.Logger.LogError("FC ERR FC_ResolveTownHallName: " + e.Message); }
         }
 
-        /// <summary>
-        /// Always show the Town Hall in the shop.
-        /// </summary>
-        [HarmonyPatch(typeof(Eremite.Services.ConstructionService), nameof(Eremite.Services.ConstructionService.ShouldShowInShop))]
-        [HarmonyPostfix]
-        private static void ShowTownHallInShop(BuildingModel __0, ref bool __result)
-        {
-            try
-            {
-                // Only turns hidden into shown; other filters still run first.
-                if (__result) return;
-                if (FC_IsTownHall(__0)) __result = true;
-            }
-            catch { }
-        }
-
         // -------------- end Town Hall --------------
 
         #endregion (end FC_TownHall)
 
         #region FC_TweakAndFixes
-
-        [HarmonyPatch(typeof(BuildingsPanel), "Start")]
-        [HarmonyPostfix]
-        private static void MakeRainCatchersRepeatable()
-        {
-            try
-            {
-                var settings = MainController.Instance != null ? MainController.Instance.Settings : null;
-                if (settings == null || settings.Buildings == null) return;
-
-                int changed = 0;
-                foreach (var b in settings.Buildings)
-                {
-                    if (b == null) continue;
-                    if (b is RainCatcherModel && !b.repeatable)
-                    {
-                        // Changes the shared model, so it applies to every later game in the
-                        // session.
-                        b.repeatable = true;
-                        changed++;
-                    }
-                }
-            }
-            catch (Exception ex) { FileLog("ERR CatcherRepeat: " + ex.Message); }
-        }
-
-        [HarmonyPatch(typeof(BuildingsPanel), "Start")]
-        [HarmonyPostfix]
-        private static void MakeTradingPostMovable()
-        {
-            try
-            {
-                var settings = MainController.Instance != null ? MainController.Instance.Settings : null;
-                if (settings == null || settings.Buildings == null) return;
-                int changed = 0;
-                foreach (var b in settings.Buildings)
-                {
-                    if (b == null) continue;
-                    if (b is TradingPostModel && !b.movable) { b.movable = true; changed++; }
-                }
-            }
-            catch (Exception) { }
-        }
-
-        [HarmonyPatch(typeof(GameController), "StartGame")]
-        [HarmonyPostfix]
-        private static void ApplyCheatsAtStart()
-        {
-            try
-            {
-                if (!GameController.IsGameActive) return;
-                // Added hostility is applied at each StartGame, including loading a save.
-                try { Eremite.SO.HostilityService.AddEffectHostility(FCConfig.StartHostility.Value); } catch { }
-            }
-            catch (Exception ex) { Instance.Logger.LogError("FC ERR ApplyCheatsAtStart: " + ex.Message); }
-        }
-
-        // Impatience: scale the reputation penalty speed
-        [HarmonyPatch(typeof(ReputationService), nameof(ReputationService.GetReputationPenaltySpeed))]
-        [HarmonyPostfix]
-        private static void PatchImpatienceRate(ref float __result)
-        {
-            __result *= FCConfig.ImpatienceMultiplier.Value;
-        }
-
-        // Woodcutter: extra profession bonus speed
-        [HarmonyPatch(typeof(EffectsService), nameof(EffectsService.GetProfessionBonusSpeed))]
-        [HarmonyPostfix]
-        private static void PatchWoodcutterWalk(string profession, ref float __result)
-        {
-            // Any profession containing "wood" gets the bonus, case-insensitive.
-            if (profession != null && profession.IndexOf("wood", StringComparison.OrdinalIgnoreCase) >= 0)
-                __result += FCConfig.WoodcutterWalkBonus.Value;
-        }
-
-        // Woodcutter: production rate multiplier
-        [HarmonyPatch(typeof(EffectsService), nameof(EffectsService.GetInternalProductionRate))]
-        [HarmonyPostfix]
-        private static void PatchWoodcutterWork(Building building, ref float __result)
-        {
-            try
-            {
-                if (building == null) return;
-                var model = building.BuildingModel;
-                var profession = model != null ? model.Profession : null;
-                var name = profession != null ? profession.name : null;
-                if (name != null && name.IndexOf("wood", StringComparison.OrdinalIgnoreCase) >= 0)
-                    __result *= FCConfig.WoodcutterWorkMultiplier.Value;
-            }
-            catch { }
-        }
 
         // Meta rewards: multiply earned meta currencies
         // Daily rewards
@@ -638,6 +428,8 @@ namespace WelroDex
                 // SortedPerks is an auto-property, so its compiler backing field is read by name.
                 var f = __instance.GetType().GetField("<SortedPerks>k__BackingField",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                // The SortedPerks property's backing field is read by reflection. If the field is not
+                // found, nothing is removed.
                 if (f == null) return;
                 var list = f.GetValue(__instance) as System.Collections.IList;
                 if (list == null) return;
@@ -664,31 +456,6 @@ namespace WelroDex
             {
                 Instance.Logger.LogError("FC CLEAN perks: " + e.Message);
             }
-        }
-
-        // ---------- Hearth / Camp coverage ----------
-        [HarmonyPatch(typeof(MainController), "OnServicesReady")]
-        [HarmonyPostfix]
-        private static void DoubleCoverageRange()
-        {
-            try
-            {
-                var settings = MainController.Instance.Settings;
-                if (settings == null || settings.Buildings == null) return;
-
-                int hearthN = 0, campN = 0;
-                foreach (var b in settings.Buildings)
-                {
-                    var h = b as HearthModel;
-                    // Hearth and camp ranges are multiplied on shared models each time services
-                    // are ready, so the factor compounds on repeat calls.
-                    if (h != null) { h.hubRange *= FCConfig.HearthRangeMultiplier.Value; hearthN++; continue; }
-                    var c = b as CampModel;
-                    if (c != null) { c.maxDistance *= FCConfig.CampRangeMultiplier.Value; campN++; continue; }
-                }
-                Instance.Logger.LogInfo($"FC: doubled coverage for {hearthN} hearths and {campN} camps");
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC COVERAGE: " + e.Message); }
         }
 
         #endregion FC_TweakAndFixes
@@ -730,47 +497,13 @@ namespace WelroDex
             catch { }
         }
 
-        // 3) Actors that cannot crit get the building's extra production chance
-        //    as a guaranteed whole part plus a random fractional part.
-        [HarmonyPatch(typeof(ProductionCalculator), "GetProductionMultiplier")]
-        [HarmonyPostfix]
-        private static void RobotGetsEngineBonus(ProductionCalculator __instance, Building building, Actor actor, ref int __result)
-        {
-            try
-            {
-                if (actor == null || actor.CanCritProduction) return;
-                // Only a base result of 1 is changed; a crit or other bonus result stays.
-                if (__result != 1) return;
-                float bonus = 0f;
-                var upState = building != null ? building.UpgradableState : null;
-                if (upState != null) bonus = upState.chanceForExtraProductionBonus;
-                // e.g. bonus 1.3 gives 2 guaranteed plus a 30% chance of a third.
-                __result = 1 + (int)bonus;
-                float fraction = bonus - (int)bonus;
-                if (fraction > 0f && UnityEngine.Random.value < fraction)
-                    __result += 1;
-            }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR RobotGetsEngineBonus: " + e.Message); }
-        }
-
-        // 4) MB.GetText - Robot slot tooltip text
-        [HarmonyPatch(typeof(Eremite.MB), nameof(Eremite.MB.GetText), new System.Type[] { typeof(string) })]
-        [HarmonyPostfix]
-        private static void MB_GetText(string key, ref string __result)
-        {
-            try
-            {
-                // Replaces only this tooltip key, with Chinese text.
-                if (key == "GameUI_WorkerSlot_AutomatonTooltip_Desc")
-                    __result = "使用先进的机器人技术代替工人工作，生产时间大幅缩短，产出倍率大幅提升。";
-            }
-            catch { }
-        }
-
         // An empty brain task stack makes the GetCurrent* queries fail.
         // Prefixes return an empty result when the stack is empty.
-        private static System.Reflection.FieldInfo _brainStackField;
 
+        /// <summary>
+        /// The field lookup is cached. If the field can't be found or read, the result is false and the
+        /// original method runs.
+        /// </summary>
         private static bool ActorBrain_StackEmpty(Eremite.Characters.ActorBrain brain)
         {
             try
@@ -781,6 +514,7 @@ namespace WelroDex
                 // original runs.
                 if (_brainStackField == null) return false;
                 var st = _brainStackField.GetValue(brain) as System.Collections.Generic.Stack<Eremite.Characters.ActorTask>;
+                // A missing stack counts as empty.
                 return st == null || st.Count == 0;
             }
             catch { return false; }
@@ -791,6 +525,8 @@ namespace WelroDex
         [HarmonyPrefix]
         private static bool ActorBrain_GetCurrentIcon_Prefix(Eremite.Characters.ActorBrain __instance, ref UnityEngine.Sprite __result)
         {
+            // On an empty stack the original is skipped and a neutral value is returned: no icon here,
+            // an empty string, 0 progress or Good.None in the patches below.
             if (ActorBrain_StackEmpty(__instance)) { __result = null; return false; }
             return true;
         }
@@ -826,6 +562,8 @@ namespace WelroDex
         {
             try
             {
+                // Both fields are declared on the ActorTask base, which is why they are looked up
+                // there and not on ActorTasksList.
                 var brain = AccessTools.Field(typeof(Eremite.Characters.ActorTask), "brain")?.GetValue(__instance) as Eremite.Characters.ActorBrain;
                 var actor = AccessTools.Field(typeof(Eremite.Characters.ActorTask), "actor")?.GetValue(__instance) as Eremite.Characters.Actor;
                 if (brain == null || actor == null) return;
@@ -835,6 +573,8 @@ namespace WelroDex
                 var st = stackField.GetValue(brain) as System.Collections.Generic.Stack<Eremite.Characters.ActorTask>;
                 // A different task on top means the brain is busy; the idle task is pushed only
                 // when the stack is empty or this list is on top.
+                // An idle wait is pushed only when the stack is empty or this task list is on top.
+                // This way the brain never ends up with an empty stack after it starts.
                 if (st != null && st.Count > 0 && !object.ReferenceEquals(st.Peek(), __instance)) return;
 
                 var idle = new Eremite.Characters.Behaviours.IdleWait();
@@ -852,6 +592,7 @@ namespace WelroDex
         private static bool FulfillNeeds_CanStart_Prefix(Eremite.Characters.Behaviours.FulfillNeeds __instance, ref bool __result)
         {
             // A null villager field makes the task report it cannot start instead of throwing.
+            // Without a villager, CanStart returns false and the original is never reached.
             if (AccessTools.Field(typeof(Eremite.Characters.Behaviours.FulfillNeeds), "villager")?.GetValue(__instance) == null)
             { __result = false; return false; }
             return true;

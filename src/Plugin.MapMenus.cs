@@ -117,6 +117,10 @@ namespace WelroDex
                     Instance.Logger.LogError("removing gather/farm effects: " + ex.Message);
                 }
 
+                // Goods are matched by lowercase display text, Chinese or English substrings, so
+                // the result follows the current language. A substring like "copper" also catches
+                // other copper goods. Each match is offered once at amount 10 and cost 1;
+                // HasGoodOption keeps repeated Show calls from adding duplicates.
                 foreach (var good in settings.Goods)
                 {
                     if (good == null) continue;
@@ -154,6 +158,8 @@ namespace WelroDex
                         state.effectsOptions.Add(new ConditionPickState { name = effect.Name, cost = 1 });
                 }
 
+                // The slot views are refreshed through non-public methods after the lists change.
+                // If a method is not found, that part of the UI keeps its old contents.
                 var screenType = __instance.GetType();
                 var updateGoods = screenType.GetMethod("UpdateGoodsOfferSlots", BindingFlags.Instance | BindingFlags.NonPublic);
                 var updateRewards = screenType.GetMethod("UpdateRewardsOfferSlots", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -188,150 +194,14 @@ namespace WelroDex
             return false;
         }
 
-        // ---------- Embark pick screen: room for the extra picked rows ----------
-        [HarmonyPatch(typeof(BuildingsPickScreen), "Show")]
-        [HarmonyPostfix]
-        private static void ReservePickedRows(BuildingsPickScreen __instance)
-        {
-            try
-            {
-                if (__instance == null) return;
-                Instance.StartCoroutine(ReservePickedRowsDeferred(__instance));
-            }
-            catch (Exception ex)
-            {
-                Instance.Logger.LogError("ReservePickedRows failed: " + ex.Message);
-            }
-        }
-
-        // Grows the "Picked" panel so that all configured picks fit above the confirm button.
-        private static IEnumerator ReservePickedRowsDeferred(BuildingsPickScreen __instance)
-        {
-            // Waits until the screen is active, then two more frames so layout has sized the
-            // panel.
-            while (__instance == null || !__instance.gameObject.activeInHierarchy)
-                yield return null;
-            yield return null;
-            yield return null;
-
-            try
-            {
-                var root = __instance.transform as RectTransform;
-                Transform content = root != null ? root.Find("Content") : null;
-                Transform pickedT = content != null ? content.Find("Picked") : null;
-                var picked = pickedT as RectTransform;
-                if (picked == null)
-                {
-                    DumpTree(__instance, "NOPICKED");
-                    yield break;
-                }
-
-                var gridContent = picked.Find("Content") as RectTransform;
-                var grid = gridContent != null ? gridContent.GetComponent<GridLayoutGroup>() : null;
-                // 9 columns is assumed unless the grid fixes a column count.
-                int columns = 9;
-                float rowHeight = 0f;
-                if (grid != null)
-                {
-                    if (grid.constraint == GridLayoutGroup.Constraint.FixedColumnCount) columns = grid.constraintCount;
-                    rowHeight = grid.cellSize.y + grid.spacing.y;
-                }
-                if (rowHeight <= 0f)
-                {
-                    grid = pickedT.GetComponent<GridLayoutGroup>();
-                    if (grid != null)
-                    {
-                        if (grid.constraint == GridLayoutGroup.Constraint.FixedColumnCount) columns = grid.constraintCount;
-                        rowHeight = grid.cellSize.y + grid.spacing.y;
-                    }
-                }
-                if (rowHeight <= 0f)
-                {
-                    foreach (Transform child in picked)
-                    {
-                        if (child.gameObject.activeSelf)
-                        {
-                            rowHeight = ((RectTransform)child).rect.height;
-                            break;
-                        }
-                    }
-                }
-
-                Transform confirm = picked.Find("ConfirmButton");
-                if (rowHeight > 0f && confirm != null)
-                {
-                    var confirmRt = confirm as RectTransform;
-                    // Rows round up; e.g. 20 picks over 9 columns gives 3 rows.
-                    int rows = Mathf.Max(1, (FCConfig.EmbarkMaxPicks.Value + columns - 1) / columns);
-                    float gridBottom = (gridContent != null ? -gridContent.localPosition.y : 0f) + rows * rowHeight;
-                    float confirmY = confirmRt.anchoredPosition.y;
-                    float confirmH = confirmRt.rect.height;
-                    float margin = 70f;
-                    float available = picked.rect.height - confirmY - confirmH / 2f;
-                    // Missing space is grid height plus a 70 margin minus room above the confirm
-                    // button.
-                    float missing = gridBottom + margin - available;
-                    if (missing > 0f)
-                    {
-                        float pivotY = picked.pivot.y;
-                        picked.sizeDelta = new Vector2(picked.sizeDelta.x, picked.rect.height + missing);
-                        // The panel is grown and moved by the part below its pivot, so its top
-                        // edge stays put.
-                        picked.anchoredPosition = new Vector2(picked.anchoredPosition.x, picked.anchoredPosition.y - missing * (1f - pivotY));
-                    }
-                }
-
-                DumpTree(__instance, "LAYOUT");
-                DumpSlots(__instance, picked, gridContent);
-            }
-            catch (Exception ex)
-            {
-                Instance.Logger.LogError("ReservePickedRowsDeferred failed: " + ex.Message);
-            }
-        }
-
-        private static void DumpSlots(BuildingsPickScreen __instance, RectTransform picked, RectTransform gridContent)
-        {
-            try
-            {
-                var sb = new System.Text.StringBuilder();
-                sb.Append(string.Format("SLOTS pickedH={0:F0} anchorMin={1} anchorMax={2} pivot={3}",
-                    picked.rect.height, picked.anchorMin, picked.anchorMax, picked.pivot));
-                if (gridContent != null)
-                {
-                    sb.Append(string.Format(" | grid(name={0},h={1:F0},lp={2:F0},anchorMin={3},anchorMax={4},pivot={5})",
-                        gridContent.name, gridContent.rect.height, gridContent.localPosition.y, gridContent.anchorMin, gridContent.anchorMax, gridContent.pivot));
-                    int index = 0;
-                    foreach (Transform slot in gridContent)
-                    {
-                        var rt = slot as RectTransform;
-                        sb.Append(string.Format(" |slot{0}(name={1},active={2},h={3:F0},lp={4:F0},anchorMin={5},anchorMax={6},pivot={7})",
-                            index++, slot.name, slot.gameObject.activeSelf,
-                            rt != null ? rt.rect.height : 0f,
-                            rt != null ? rt.localPosition.y : 0f,
-                            rt != null ? rt.anchorMin : Vector2.zero,
-                            rt != null ? rt.anchorMax : Vector2.zero,
-                            rt != null ? rt.pivot : Vector2.zero));
-                    }
-                }
-                foreach (var childName in new string[] { "PointsLeft", "Plus", "BonusPointsLeft", "ConfirmButton", "EarlyEndMarker" })
-                {
-                    Transform child = picked.Find(childName);
-                    if (child == null) continue;
-                    var rt = child as RectTransform;
-                    sb.Append(string.Format(" |{0}(apY={1:F0},lp={2:F0},h={3:F0},anchorMin={4},anchorMax={5},pivot={6})",
-                        childName, rt.anchoredPosition.y, rt.localPosition.y, rt.rect.height, rt.anchorMin, rt.anchorMax, rt.pivot));
-                }
-                FileLog(sb.ToString());
-            }
-            catch (Exception) { }
-        }
-
         // ---------- Races menu: radial layout and robot slot ----------
         private static Vector2 GetRadialPosition(int index, int maxSlots)
         {
             // Slot 0 sits at the top and slots go clockwise; e.g. 4 slots give angles 0, 90, 180,
             // 270 degrees.
+            // Slots are spaced evenly around the circle. Index 0 sits at (0, SlotRadius) and the
+            // angle grows toward +x; with maxSlots 4, index 1 sits at (SlotRadius, 0). maxSlots
+            // must be positive, because zero makes the angle NaN or infinite.
             float angle = index * Mathf.PI * 2f / maxSlots;
             return new Vector2(Mathf.Sin(angle) * SlotRadius, Mathf.Cos(angle) * SlotRadius);
         }
@@ -341,25 +211,35 @@ namespace WelroDex
         {
             try
             {
+                // Reads the menu's building field by reflection, whether public or not. A missing
+                // field or a non-production building gives false.
                 var field = typeof(RacesMenu).GetField("building", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                 var building = (field != null ? field.GetValue(menu) as Building : null) as ProductionBuilding;
                 if (building == null) return false;
+                // Collectors accept automated workers without any profession check.
                 if (building is ICollector) return true;
                 if (building is IWorkshop || building is Institution)
                 {
                     var model = building.BuildingModel;
                     var profession = model != null ? model.Profession : null;
                     // A behaviour value of 0 counts as none, so no robot slot.
+                    // Workshops and institutions qualify only with a profession whose behaviour
+                    // isn't the enum default.
                     return profession != null && (int)profession.behaviour != 0;
                 }
                 return false;
             }
             catch
             {
+                // Any failure during the lookup reports no support.
                 return false;
             }
         }
 
+        /// <summary>
+        /// State is non-public and read by reflection. If the property is missing or returns null,
+        /// the offers are left unchanged.
+        /// </summary>
         [HarmonyPatch(typeof(RacesMenu), "SetUp")]
         [HarmonyPostfix]
         private static void AddRobotSlotToRacesMenu(RacesMenu __instance)

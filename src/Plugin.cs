@@ -14,6 +14,7 @@ namespace WelroDex
     [BepInDependency("API", BepInDependency.DependencyFlags.HardDependency)]
     public partial class Plugin : BaseUnityPlugin
     {
+        // Verbose file logging for diagnostics (DEBUG builds only). Compiled out in Release.
         const string LayoutLogPath = @"C:\Users\ExampleUser\Doubao\chats\2026-11-07\new-chat\fc_diag.txt";
         static bool _fcNativePanelDumped;
 
@@ -24,6 +25,7 @@ namespace WelroDex
         static Eremite.Buildings.BuildingModel[] _coverageScaledFor;
         static bool _coverageApplied;
         static System.Reflection.FieldInfo _brainStackField;
+        // stable mod-owned names
         internal const string FC_WorshipBuilderName = "WelroDex Fervent Worship";
         internal const string FC_ProtectionBuilderName = "WelroDex Divine Protection";
         static string _fcWorshipEffectName;
@@ -32,6 +34,8 @@ namespace WelroDex
         static Eremite.Model.Effects.HookedEffectModel _fcProtectionModel;
         static bool _fcCornerstonesRegistered;
         static bool _fcCornerstonesFailed;
+        // True only if the save genuinely has the corresponding perk ACTIVE
+        // (refreshed at each GameController.StartGame).
         static bool _fcWorshipActive;
         static bool _fcProtectionActive;
         static bool _prepPointsSettingsMissingLogged;
@@ -39,12 +43,21 @@ namespace WelroDex
         const string PathGameContentServiceIsUnlocked = "IsUnlocked";
         static bool _advancedSkipLogged;
         static bool _metaCampsCleaned;
+        // ---------- Radial slot layout ----------
         const float SlotRadius = 125f;
+        // ---------- Yearly progress suppression ----------
         static bool _suppressCycleYears;
+        // ---------- Drag placing of fertile soil spawners ----------
+        // While a spawner drag request is active, any empty field is a valid tile.
         static Eremite.Buildings.SpawnerModel ActiveDragSpawner;
+        // Max tiles spawned in ONE drag (safety valve).
         const int DragPlacingMaxTilesPerDrag = 400;
         const bool VerboseSpawnerDragDiagnostics = true;
         static bool _steamDlcVerifyFailed;
+        // -----------------------------------------------------------------
+        // Town Hall (institution building). Build cost is in Wood; each recruit
+        // costs Amber and brings ONE villager of ANY race (chosen from a popup).
+        // -----------------------------------------------------------------
         internal const string FC_TownHallBuilderName = "WelroDex Town Hall";
         internal const string FC_TownHallCurrency = "[Valuable] Amber";
         internal const string FC_TownHallCostGood = "[Mat Raw] Wood";
@@ -60,6 +73,7 @@ namespace WelroDex
         public static Plugin Instance;
         private Harmony harmony;
 
+        // Logging helpers used by external mod-compat fixes
         internal static void LogInfo(string msg)
         {
             // Before Instance is set, messages are silently dropped rather than throwing.
@@ -74,6 +88,8 @@ namespace WelroDex
         /// <summary>
         /// Conditional("DEBUG") removes every call, including its argument evaluation, from
         /// non-DEBUG builds.
+        /// Every call is removed in Release builds, including the string building done in the
+        /// argument.
         /// </summary>
         [System.Diagnostics.Conditional("DEBUG")]
         internal static void FileLog(string msg)
@@ -85,16 +101,25 @@ namespace WelroDex
                 // The directory is created on first use. Any IO failure is swallowed, so logging
                 // never breaks the caller.
                 if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+                // Appends one line per call; the file is never truncated, so it grows across
+                // sessions.
                 File.AppendAllText(LayoutLogPath, msg + "\n");
             }
             catch { }
+            // The same message also goes to the BepInEx log with a "[DIAG]" prefix, even if the
+            // file write failed.
             try { Instance?.Logger?.LogInfo("[DIAG] " + msg); } catch { }
         }
 
+        // ---------- Native building panel diagnostic ----------
+        // Dumps the UI hierarchy, sprites and button components of the first
+        // native building panel that is set up.
         // DIAGNOSTIC: dump a native panel's UI hierarchy ONCE. Walks from the given root down
         // to every leaf: GameObject name, Image sprite, TextMeshPro text, Button, ScrollRect.
         internal static void DumpNativePanelOnce(UnityEngine.Transform root)
         {
+            // Only the first non-null root is dumped; the flag is set before the walk, so a
+            // failing dump is never retried.
             if (_fcNativePanelDumped || root == null) return;
             // The flag is set before walking, so even a dump that throws is never attempted again
             // this session.
@@ -112,6 +137,8 @@ namespace WelroDex
         {
             // Recursion stops below depth 5, giving six levels counted from the root, or once the
             // buffer passes 150,000 characters.
+            // Depth stops at 5 and output at about 150000 characters, so a deep or wide panel
+            // cannot produce an unbounded log entry.
             if (t == null || depth > 5 || sb.Length > 150000) return;
             try
             {
@@ -125,11 +152,14 @@ namespace WelroDex
                 if (t.GetComponent<UnityEngine.UI.Button>() != null) sb.Append(" <BUTTON>");
                 if (t.GetComponent<UnityEngine.UI.ScrollRect>() != null) sb.Append(" <SCROLL>");
                 sb.AppendLine();
+                // Children are visited in sibling order, so the dump reads top-down like the
+                // hierarchy window.
                 for (int i = 0; i < t.childCount; i++) WalkUI(t.GetChild(i), depth + 1, sb);
             }
             catch { }
         }
 
+        // ---------- Image diagnostic ----------
         static void DumpImages(UnityEngine.GameObject go, string tag)
 {
     try
@@ -144,6 +174,7 @@ namespace WelroDex
     catch (Exception) { }
 }
 
+// Dump the rect tree of the pick screen (position, height and world Y of each node).
 static void DumpTree(BuildingsPickScreen __instance, string tag)
 {
     try
@@ -158,6 +189,8 @@ static void DumpTree(BuildingsPickScreen __instance, string tag)
 static void DumpNode(System.Text.StringBuilder sb, UnityEngine.RectTransform rt, int depth, int maxDepth)
 {
     // DumpTree passes maxDepth 3, so levels 0 to 3 are written.
+    // maxDepth counts from the screen root; DumpTree passes 3, so only four levels are
+    // listed.
     if (rt == null || depth > maxDepth) return;
     sb.Append(" |" + new string('.', depth) + "[" + rt.name + " apY=" + rt.anchoredPosition.y.ToString("F0") + " h=" + rt.rect.height.ToString("F0") + " worldY=" + rt.position.y.ToString("F0") + "]");
     foreach (UnityEngine.Transform child in rt) DumpNode(sb, child as UnityEngine.RectTransform, depth + 1, maxDepth);
@@ -312,6 +345,8 @@ static void DumpNode(System.Text.StringBuilder sb, UnityEngine.RectTransform rt,
                 if (bm == null) continue;
                 // Only false flags are changed and counted, and else-if keeps each model in one
                 // category. That makes repeat calls no-ops.
+                // Changes the shared model, so it applies to every later game in the
+                // session.
                 if (bm is Eremite.Buildings.RainCatcherModel && !bm.repeatable) { bm.repeatable = true; repeated++; }
                 else if (bm is Eremite.Buildings.TradingPostModel  && !bm.movable)   { bm.movable = true;   moved++; }
             }

@@ -18,6 +18,8 @@ namespace WelroDex
     /// RacesMenu 中的机器人菜单项。
     /// 单击：消耗管道，生产建筑生成 1 台对应行为的机器人 / 收集建筑生成 1 台；
     /// 按住 Shift 单击：按管道数量尽可能填满空工人位，每台消耗一份管道。
+    /// A slot in the races menu that spends pipes from main storage to place an automaton in the
+    /// building the menu was opened for.
     /// </summary>
     public class RobotMenuSlot : MonoBehaviour
     {
@@ -67,6 +69,8 @@ namespace WelroDex
             this.menu = menu;
             // Null if the field is absent or not a Building. The button then stays disabled and a
             // click just closes the menu.
+            // The building comes from a private RacesMenu field. If that field is missing, building is
+            // null, the button stays disabled and a click only closes the menu.
             building = ReadPrivateField(menu, "building") as Building;
 
             iconImage = FindImage(transform, "Content/Mask/Icon", "Icon");
@@ -86,6 +90,10 @@ namespace WelroDex
             UpdateCounter();
         }
 
+        /// <summary>
+        /// Refreshes every frame while the menu is shown, and keeps retrying the icon until a sprite is
+        /// found.
+        /// </summary>
         private void Update()
         {
             // The counter and the icon retry run only while the menu is visible.
@@ -146,16 +154,22 @@ namespace WelroDex
             {
                 // Re-evaluated every frame. The button is enabled only for production buildings
                 // that are workshops, collectors or institutions.
+                // Enables the button for the same building kinds that OnRobotClicked can place a robot in.
                 button.interactable = building is ProductionBuilding prod && (prod is IWorkshop || prod is ICollector || prod is Institution);
             }
 
             if (iconImage != null)
             {
                 // Cleared every frame, so a material set on the icon from elsewhere does not last.
+                // Clearing the material each frame keeps the icon on Unity's default UI material.
                 iconImage.material = null;
             }
         }
 
+        /// <summary>
+        /// Tries the exact child path first, then the first descendant with the fallback name,
+        /// including inactive ones.
+        /// </summary>
         private static Image? FindImage(Transform? root, string path, string fallbackName)
         {
             Transform? child = root != null ? root.Find(path) : null;
@@ -232,6 +246,9 @@ namespace WelroDex
 
                 // A workshop or institution with no profession behaviour falls through to the
                 // collector branch if it is also a collector; otherwise the menu just closes.
+                // A workshop or institution whose profession has no behaviour goes on to the collector
+                // check. If it is not a collector either, the menu closes without spawning anything or
+                // charging pipes.
                 if ((prod is IWorkshop || prod is Institution) && behaviour != default)       // 工坊 / 学院类：生成对应行为机器人
                 {
                     if (infinite)
@@ -261,6 +278,8 @@ namespace WelroDex
                 }
 
                 // 消耗在点击时同步进行（不依赖机器人入驻）。
+                // Pipes are charged after the spawn. Math.Min keeps the removal within the stock, so a
+                // short stock is emptied rather than driven negative.
                 if (!infinite)                                      // 按住 Shift 则不在此处消耗
                 {
                     // The Shift path charges per robot inside FillAllFreeWorkplaces, so charging
@@ -271,6 +290,7 @@ namespace WelroDex
             }
             catch (Exception)
             {
+                // The menu is closed on every path, failures included.
                 try { CloseMenu(); } catch { }
             }
         }
@@ -469,6 +489,9 @@ namespace WelroDex
             }
         }
 
+        /// <summary>
+        /// Builds the automaton by hand so that it takes the behaviour of the building's profession.
+        /// </summary>
         private static void SpawnRobotWithBehaviour(ProductionBuilding prod, AutomatonModel pump, ActorTaskType behaviour)
         {
             try
@@ -490,6 +513,8 @@ namespace WelroDex
                     prod.AddLooseAutomaton(robot.Id);
                 }
 
+                // The brain is set up only after the model, building, behaviour and registration are
+                // in place.
                 robot.SetUpAutomatonBrain();
             }
             catch (Exception)
@@ -537,6 +562,10 @@ namespace WelroDex
             }
         }
 
+        /// <summary>
+        /// Matches on the lowercased localized display name, and the first match wins. A name without
+        /// 管道 or pipe returns null, which makes the counter show 0 and charges nothing.
+        /// </summary>
         private static GoodModel? ResolvePartsGood()
         {
             Settings? settings = MainController.Instance.Settings;
@@ -566,6 +595,11 @@ namespace WelroDex
             return null;
         }
 
+        /// <summary>
+        /// Returns the first automaton whose Name contains Pump or whose behaviour name contains
+        /// Collector, ignoring case. If none matches, it returns the first non-null entry, and any
+        /// exception yields null.
+        /// </summary>
         internal static AutomatonModel? ResolvePumpAutomaton()
         {
             try
@@ -645,6 +679,9 @@ namespace WelroDex
             return ResolvePumpAutomaton();
         }
 
+        /// <summary>
+        /// Returns null when the type has no such instance field.
+        /// </summary>
         private static object? ReadPrivateField(object target, string fieldName)
         {
             Type? type = target.GetType();
