@@ -1,0 +1,7 @@
+// J21: super copy, run from the host on made-up game data.
+partial class Program
+{
+    static void RunSuperCopyJobs()
+    {
+    }
+}
