@@ -30,7 +30,7 @@ namespace WelroDex
             }
 
             // Each ingredient is tried in exactly one pass: the first pass takes only members
-            // whose allowed flag is false, the second only members whose flag is true. Within a
+            // whose allowed flag is true, the second only members whose flag is false. Within a
             // pass, priority runs from 3 down to 0, so a member with a priority outside 0 to 3 is
             // never requested.
             for (int strictPass = 0; strictPass < 2; strictPass++)
@@ -50,7 +50,7 @@ namespace WelroDex
                         {
                             continue;
                         }
-                        if (ingredient.allowed != relaxedPass)
+                        if (ingredient.allowed == relaxedPass)
                         {
                             continue;
                         }

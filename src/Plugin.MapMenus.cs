@@ -242,8 +242,9 @@ namespace WelroDex
         /// </summary>
         [HarmonyPatch(typeof(RacesMenu), "SetUp")]
         [HarmonyPostfix]
-        private static void AddRobotSlotToRacesMenu(RacesMenu __instance)
+        private static void AddRobotSlotToRacesMenu(RacesMenu __instance, ProductionBuilding building, int index)
         {
+            RobotMenuSlot.RememberSlot(building, index);
             try
             {
                 if (__instance == null) return;

@@ -157,9 +157,10 @@ namespace WelroDex
                 xLabel.color = new Color(0.92f, 0.90f, 0.86f, 1f);
                 Center(xLabel.rectTransform, 40f, 40f);
 
-                // No status label is passed in, so every status update in the card code is skipped
-                // and results go only to the log.
-                BuildRaceCards(window.transform, null);
+                // The status line under the cards shows what a recruit click returned.
+                TMP_Text status = NewText("Status", window.transform, "", 22f, TextAlignmentOptions.Center);
+                Place(status.rectTransform, ContentInsetX, -(ContentInsetTop + CardHeight + 20f), WindowWidth - ContentInsetX * 2f, 34f, new Vector2(0f, 1f));
+                BuildRaceCards(window.transform, status);
                 Plugin.LogInfo("FC TOWNHALL ui opened");
             }
             catch (Exception e)
@@ -187,8 +188,8 @@ namespace WelroDex
         static void BuildRaceCards(Transform window, TMP_Text status)
         {
             var races = Plugin.FC_PlayableRaces();
-            // With no races, the scroll row is never built, and the window shows only its title
-            // and close button.
+            // With no races, the scroll row is never built, and the window shows only its title,
+            // close button and this status.
             if (races.Count == 0)
             {
                 if (status != null)
@@ -413,7 +414,7 @@ namespace WelroDex
                     string result = Plugin.FC_RecruitVillager(capturedRace);
                     Plugin.LogInfo("FC TOWNHALL ui " + result + " 琥珀="
                         + Plugin.FC_AmberAmount());
-                    // With a null status label, the outcome of a recruit click is visible only in
+                    // The outcome of a recruit click shows on the status line and goes to
                     // the log.
                     if (status != null) status.text = result;
                 }

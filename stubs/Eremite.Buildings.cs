@@ -282,7 +282,8 @@ namespace Eremite.Buildings
     }
 
     // The recipe rules workshops and blight posts share: a set is covered by an allowed ingredient in
-    // the building's ingredient storage, a recipe starts when all its sets are covered.
+    // the building's ingredient storage, a recipe starts when the building has an ingredient of each set
+    // (its own HasAnyIngredientFrom) and takes each set's ingredient through its GetIngredientFromSet.
     static class RecipeRules
     {
         internal static void Fill(WorkshopState state, BuildingModel model)
@@ -300,8 +301,8 @@ namespace Eremite.Buildings
         internal static bool HasAny(IngredientState[] set, GoodsCollection storage)
             => set != null && set.Any(i => i != null && i.allowed && storage.Contains(i.good));
 
-        internal static bool CanStart(WorkshopRecipeState recipe, GoodsCollection storage)
-            => recipe.ingredients.Length > 0 && recipe.ingredients.All(set => HasAny(set, storage));
+        internal static bool CanStart(WorkshopRecipeState recipe, Func<IngredientState[], bool> hasAny)
+            => recipe.ingredients.Length > 0 && recipe.ingredients.All(hasAny);
 
         internal static RecipeModel Model(BuildingModel model, WorkshopRecipeState recipe)
             => (model as WorkshopModel)?.recipes.FirstOrDefault(r => r != null && r.Name == recipe.model);
@@ -314,13 +315,13 @@ namespace Eremite.Buildings
         }
 
         // The startable active recipe with the highest prio; -1 when none.
-        internal static int Next(WorkshopState state, Func<WorkshopRecipeState, bool> reachedLimit)
+        internal static int Next(WorkshopState state, Func<WorkshopRecipeState, bool> reachedLimit, Func<IngredientState[], bool> hasAny)
         {
             int best = -1;
             for (int i = 0; i < state.recipes.Count; i++)
             {
                 var r = state.recipes[i];
-                if (!r.active || reachedLimit(r) || !CanStart(r, state.ingredientsStorage)) continue;
+                if (!r.active || reachedLimit(r) || !CanStart(r, hasAny)) continue;
                 if (best < 0 || r.prio > state.recipes[best].prio) best = i;
             }
             return best;
@@ -364,14 +365,14 @@ namespace Eremite.Buildings
         }
 
         // Starts a production of the recipe: one of each set's picked ingredient leaves the storage.
-        internal static WorkshopProductionState Produce(WorkshopState state, RecipeModel recipe, Actor actor)
+        internal static WorkshopProductionState Produce(WorkshopState state, RecipeModel recipe, Actor actor, Func<WorkshopRecipeState, int, Good> pick)
         {
             WorkshopRecipeState rs = state.recipes.First(r => r.model == recipe.Name);
             rs.lastPicked = Time.time;
             var used = new Good[rs.ingredients.Length];
             for (int i = 0; i < used.Length; i++)
             {
-                used[i] = Pick(rs, i, state.ingredientsStorage);
+                used[i] = pick(rs, i);
                 if (used[i].name != null) state.ingredientsStorage.Remove(used[i].name, used[i].amount);
             }
             return new WorkshopProductionState { recipe = recipe.Name, worker = actor != null ? actor.Id : 0, product = recipe.producedGood, ingredients = used };
@@ -391,8 +392,8 @@ namespace Eremite.Buildings
             RecipeRules.Fill(this.state, model);
         }
 
-        public int GetNextRecipeIndex() => RecipeRules.Next(state, ReachedLimit);
-        public bool HaveGoodsForAnyProduction() => RecipeRules.Next(state, ReachedLimit) >= 0;
+        public int GetNextRecipeIndex() => RecipeRules.Next(state, ReachedLimit, HasAnyIngredientFrom);
+        public bool HaveGoodsForAnyProduction() => RecipeRules.Next(state, ReachedLimit, HasAnyIngredientFrom) >= 0;
         public GoodRequest GetBestGoodToObtain(int maxAmount) => RecipeRules.Request(this, state, maxAmount, ReachedLimit);
         public bool HasAnyIngredientFrom(IngredientState[] set) => RecipeRules.HasAny(set, state.ingredientsStorage);
         public Good GetIngredientFromSet(WorkshopRecipeState recipe, int index) => RecipeRules.Pick(recipe, index, state.ingredientsStorage);
@@ -430,20 +431,20 @@ namespace Eremite.Buildings
         // One of the active recipes that can start, picked at random; null when none can.
         public WorkshopProductionState CreateRandomPossibleProduction(Actor actor)
         {
-            var possible = state.recipes.Where(r => r.active && !ReachedLimit(r) && RecipeRules.CanStart(r, state.ingredientsStorage)).ToList();
+            var possible = state.recipes.Where(r => r.active && !ReachedLimit(r) && RecipeRules.CanStart(r, HasAnyIngredientFrom)).ToList();
             if (possible.Count == 0) return null;
             var pick = possible[Math.Min(possible.Count - 1, (int)(UnityEngine.Random.value * possible.Count))];
             return CreateSharedProduction(GetRecipeModel(pick), actor);
         }
 
-        public bool HaveGoodsForAnyProduction() => RecipeRules.Next(state, ReachedLimit) >= 0;
+        public bool HaveGoodsForAnyProduction() => RecipeRules.Next(state, ReachedLimit, HasAnyIngredientFrom) >= 0;
         public GoodRequest GetBestGoodToObtain(int maxAmount) => RecipeRules.Request(this, state, maxAmount, ReachedLimit);
         public bool HasAnyIngredientFrom(IngredientState[] set) => RecipeRules.HasAny(set, state.ingredientsStorage);
         public Good GetIngredientFromSet(WorkshopRecipeState recipe, int index) => RecipeRules.Pick(recipe, index, state.ingredientsStorage);
         public int GetLastPickedIngredientFor(WorkshopRecipeState recipe, int index) => RecipeRules.LastPicked(recipe, index);
         public bool ReachedLimit(WorkshopRecipeState recipe) => RecipeRules.ReachedLimit(model, recipe);
         public RecipeModel GetRecipeModel(WorkshopRecipeState recipe) => RecipeRules.Model(model, recipe);
-        public WorkshopProductionState CreateSharedProduction(RecipeModel recipe, Actor actor) => RecipeRules.Produce(state, recipe, actor);
+        public WorkshopProductionState CreateSharedProduction(RecipeModel recipe, Actor actor) => RecipeRules.Produce(state, recipe, actor, GetIngredientFromSet);
     }
 
     public class Institution : ProductionBuilding { }

@@ -79,14 +79,14 @@ namespace Eremite.View.HUD
 
         public BuildingModel Model { get; }
 
-        // A new building of the model from its prefab, with a fresh state, known to the buildings service.
+        // A new building of the model from its prefab, with a fresh state; the buildings service knows it
+        // once it is placed (ManualPlacingFinished).
         public Building CreateBuilding(BuildingModel model)
         {
             Building building = UnityEngine.Object.Instantiate(model.prefab);
             BuildingState state = building.CreateState();
             state.id = GameMB.StateService.GetUniqueId();
             building.SetUp(model, state);
-            building.Register();
             return building;
         }
 

@@ -37,18 +37,22 @@ namespace WelroDex.Tests
             Assert.True(entries.Count >= 30);
             foreach (var e in entries)
             {
-                Assert.Contains("[" + e.Definition.Section + "]", text);
-                Assert.Contains(e.Definition.Key + " = " + ConfigText(e.DefaultValue), text);
-                Assert.Contains(e.Description.Description.Split('\n')[0], text);
+                int at = text.IndexOf("[" + e.Definition.Section + "]"), end = text.IndexOf("\n[", at + 1);
+                Assert.True(at >= 0);
+                string section = end < 0 ? text[at..] : text[at..end];
+                Assert.Contains(e.Definition.Key + " = " + ConfigText(e.DefaultValue), section);
+                Assert.Contains(e.Description.Description.Split('\n')[0], section);
             }
 
             var key = FCConfig.HouseCapacityMultiplier.Definition.Key;
             File.WriteAllText(path, text.Replace(key + " = " + ConfigText(FCConfig.HouseCapacityMultiplier.DefaultValue), key + " = 3"));
             var next = new GameObject("BepInEx again").AddComponent<Plugin>();
             var second = Traverse.Create(next).Field("harmony").GetValue<Harmony>();
-            second.UnpatchAll(second.Id);
+            // Only the second load's own patches go: UnpatchAll would drop the first load's too (they share the patch methods).
+            foreach (var m in Harmony.GetAllPatchedMethods().ToList()) second.Unpatch(m, HarmonyPatchType.All, second.Id);
             Assert.Equal(3, FCConfig.HouseCapacityMultiplier.Value);
             FCConfig.HouseCapacityMultiplier.Value = (int)FCConfig.HouseCapacityMultiplier.DefaultValue;
+            Plugin.Instance = plugin;
         }
 
         static string ConfigText(object value) => value is bool b ? (b ? "true" : "false") : System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
