@@ -133,8 +133,9 @@ namespace Eremite.Services
 
     public class ConstructionService
     {
+        // The shop offers the unlocked buildings that have a construction category.
         public bool ShouldShowInShop(BuildingModel model)
-            => model != null && Serviceable.GameContentService != null && Serviceable.GameContentService.IsUnlocked(model);
+            => model != null && !string.IsNullOrEmpty(model.category) && Serviceable.GameContentService != null && Serviceable.GameContentService.IsUnlocked(model);
 
         public Good[] GetConstructionCostFor(BuildingModel model) => model.requiredGoods != null ? (Good[])model.requiredGoods.Clone() : new Good[0];
     }

@@ -32,7 +32,7 @@ partial class Program
             Model<BuildingModel>("Biome Grass Spawner"), Model<BuildingModel>("Homestead"), Model<CampModel>("Ruined Herbalist Camp"),
             Model<FarmModel>("Herb Farm (no reward)"), Model<CampModel>("Primitive Forager's Camp"), hall,
         };
-        foreach (var b in s.Buildings) b.displayName ??= new LocaText(b.Name);
+        foreach (var b in s.Buildings) { b.displayName ??= new LocaText(b.Name); b.category ??= b.Name == "Homestead" ? null : "Industry"; }
         s.GetBuilding("Rain Collector").displayName = new LocaText("Advanced Rain Collector");
         s.GetBuilding("Rain Collector").prefab = new GameObject("Rain Collector").AddComponent<Building>();
         s.GetBuilding("Workbench").displayName = new LocaText("Advanced Workbench");

@@ -20,6 +20,9 @@ settings.Buildings = new BuildingModel[]
 };
 ((HearthModel)settings.Buildings[0]).hubRange = 10f;
 ((CampModel)settings.Buildings[1]).maxDistance = 8f;
+settings.Buildings[4].prefab = new GameObject("Holy Temple").AddComponent<Institution>();
+settings.Buildings[4].icon = Sprite.Create(new Texture2D(2, 2), default, default, 100f);
+settings.Buildings[4].icon.name = "Holy Temple icon";
 new GameObject("MainController").AddComponent<MainController>().Settings = settings;
 
 Serviceable.StateService = new StateService();

@@ -34,16 +34,16 @@ namespace WelroDex.Tests
             return model;
         }
 
-        // A 3x3 drag over one built field places 8 spawners and the field another plan holds is allowed
-        // during the drag only; ending it closes the panel's placing. A house gets the panel's own request.
+        // A 3x3 drag over one built field places 8 spawners, one on a field another plan holds: such fields
+        // are allowed during the drag only; ending it closes the panel's placing. A house gets the panel's own request.
         [Fact]
         public void ADragPlacesTheSpawnerOnEveryEmptyField()
         {
             Serviceable.MapService.Objects[new Vector2Int(1, 1)] = "built";
-            Planner.reserved.Add(new Vector2Int(0, 2));
+            Planner.reserved.UnionWith(new[] { new Vector2Int(0, 2), new Vector2Int(3, 0) });
             var request = panel.CreateRequest(Spawner<SpawnerModel>("Biome Grass Spawner"));
             Assert.IsType<Plugin.SpawnerGroupRequest>(request);
-            Assert.True(Planner.IsAvaiable(0, 2));
+            Assert.True(Planner.IsAvaiable(3, 0));
             Assert.False(Planner.IsAvaiable(1, 1));
 
             ((GroupRequest)request).Drag(new Vector2Int(0, 0), new Vector2Int(2, 2));
@@ -51,7 +51,7 @@ namespace WelroDex.Tests
             Assert.Equal(9, Serviceable.MapService.Objects.Count);
             Assert.Single(Serviceable.SoundsManager.Played);
             request.Dispose();
-            Assert.False(Planner.IsAvaiable(0, 2));
+            Assert.False(Planner.IsAvaiable(3, 0));
             Assert.Null(Traverse.Create(panel).Field("current").GetValue());
             Assert.IsType<BuildingRequest>(panel.CreateRequest(Spawner<HouseModel>("Shelter")));
         }

@@ -24,13 +24,14 @@ namespace WelroDex.Tests
             };
             b.displayName = new LocaText(display ?? name);
             if (prefab) b.prefab = new GameObject(name).AddComponent<Building>();
+            if (name != "Homestead") b.category = "Industry";
             return b;
         }
 
         // J11: one read of the points fills the meta content (auto-unlocked names once, duplicates gone, the
         // low-tier camp out of the essential list again); loading adds Homestead to the game content and its
-        // cache; a farm reports unlocked and a ruined camp stays locked; the shop hides the denied building
-        // and the low-tier camp even when the game unlocks them.
+        // cache; a farm reports unlocked and a ruined camp stays locked; the shop hides the denied building,
+        // the low-tier camp and Homestead even when the game unlocks them.
         [Fact]
         public void UnlocksFillTheContentListsAndTheShopHidesDeniedAndLowTierCamps()
         {
@@ -38,7 +39,8 @@ namespace WelroDex.Tests
             var (main, content, games, shop) = (MainController.Instance.Settings, MetaStateService.Content, Serviceable.GameContentService, Serviceable.ConstructionService);
             var s = Game.Model<Settings>("Unlocks");
             var (farm, ruined, lowTier) = (Building("Farm", "Herb Farm"), Building("Camp", "Ruined Herbalist Camp"), Building("Camp", "Primitive Forager's Camp"));
-            s.Buildings = new[] { farm, ruined, lowTier, Building("Plain", "Homestead"), Building("Plain", "Smelter") };
+            var homestead = Building("Plain", "Homestead");
+            s.Buildings = new[] { farm, ruined, lowTier, homestead, Building("Plain", "Smelter") };
             try
             {
                 MainController.Instance.Settings = s;
@@ -61,6 +63,7 @@ namespace WelroDex.Tests
                 Assert.True(construction.ShouldShowInShop(farm));
                 Assert.False(construction.ShouldShowInShop(ruined));
                 Assert.False(construction.ShouldShowInShop(lowTier));
+                Assert.False(construction.ShouldShowInShop(homestead));
             }
             finally
             {

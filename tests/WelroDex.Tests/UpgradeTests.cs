@@ -63,6 +63,7 @@ namespace WelroDex.Tests
 
             var panel = new GameObject("Upgrades Panel").AddComponent<BuildingUpgradesPanel>();
             panel.Show(first);
+            panel.SetUpGoods();
             Assert.False(Traverse.Create(panel).Field("goodsLayout").GetValue<Component>().gameObject.activeSelf);
             Assert.False(Traverse.Create(panel).Field("noGoodsText").GetValue<GameObject>().activeSelf);
         }
