@@ -73,19 +73,19 @@ partial class Program
             Console.WriteLine($"J16 defeat then win: history={history.history.Count}, stats wins/defeats={stats.wins}/{stats.defeats}, " +
                 $"failed cities={cycle.World.failedCities.Count}, cycle years={cycle.years}, failed cities in a loaded world state={loaded.failedCities.Count}");
 
-            // J17: a 3x3 drag of the grass spawner over a map with one building; one empty field is held by another plan.
+            // J17: a 3x3 drag of the grass spawner over a map with one building; another plan holds the empty fields (0,2) and (3,0).
             var spawnerModel = Model<SpawnerModel>("Biome Grass Spawner");
             spawnerModel.prefab = new GameObject("Biome Grass Spawner").AddComponent<Spawner>();
             Serviceable.MapService.Objects[new Vector2Int(1, 1)] = houses[0];
             var buildingsPanel = new GameObject("Buildings Panel").AddComponent<BuildingsPanel>();
             var planner = Traverse.Create(buildingsPanel).Field("fieldsPlanner").GetValue<FieldsPlanner>();
-            planner.reserved.Add(new Vector2Int(0, 2));
+            planner.reserved.UnionWith(new[] { new Vector2Int(0, 2), new Vector2Int(3, 0) });
             var request = buildingsPanel.CreateRequest(spawnerModel);
-            bool heldAllowed = planner.IsAvaiable(0, 2);
+            bool heldAllowed = planner.IsAvaiable(3, 0);
             ((GroupRequest)request).Drag(new Vector2Int(0, 0), new Vector2Int(2, 2));
             request.Dispose();
             Console.WriteLine($"J17 spawner drag: request={request.GetType().Name}, spawners placed={Serviceable.BuildingsService.Buildings.Count} of 9 fields " +
-                $"(1 built on), held field allowed during drag={heldAllowed}, after Dispose={planner.IsAvaiable(0, 2)}, " +
+                $"(1 built on), held field allowed during drag={heldAllowed}, after Dispose={planner.IsAvaiable(3, 0)}, " +
                 $"sounds={((SoundsManager)Serviceable.SoundsManager).Played.Count}, a house gets {buildingsPanel.CreateRequest(houseModel).GetType().Name}");
             UnityEngine.Object.Destroy(buildingsPanel.gameObject);
         }
