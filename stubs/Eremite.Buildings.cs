@@ -9,7 +9,6 @@ using System.Linq;
 using Eremite.Characters;
 using Eremite.Characters.Automatons;
 using Eremite.Model;
-using Eremite.Services;
 using UnityEngine;
 
 namespace Eremite.Buildings

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace Eremite.Characters
 {
-    public enum ActorTaskType { None, Weak, IdleWait, Work, Collector }
+    public enum ActorTaskType { None, Weak, Work, Collector }
 
     public class Actor : MonoBehaviour
     {
@@ -142,7 +142,7 @@ namespace Eremite.Characters.Automatons
 
 namespace Eremite.Characters.Villagers
 {
-    public enum VillagerLossType { Death, Leave, Event, Assault }
+    public enum VillagerLossType { Death, Leave, Event }
 
     public class Villager : Actor
     {

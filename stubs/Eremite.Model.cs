@@ -38,7 +38,6 @@ namespace Eremite.Model
     public class LocaText
     {
         public string key;
-        public LocaText() { }
         public LocaText(string key) { this.key = key; }
         public string Text => MB.GetText(key);
     }
@@ -111,7 +110,7 @@ namespace Eremite.Model
 
     public class NeedModel : ScriptableObject { }
 
-    public enum EffectRarity { Common, Legendary }
+    public enum EffectRarity { Legendary = 1 }
 
     public enum FieldType { Grass }
 

@@ -148,7 +148,6 @@ namespace Eremite.Services
     public interface IMetaStateService
     {
         ContentState Content { get; }
-        EmbarkBonusesState CreateEmbarkBonuses();
     }
 
     public class MetaStateService : IMetaStateService

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using Eremite.Buildings;
-using Eremite.Model;
 using Eremite.Model.State;
 using UnityEngine;
 
@@ -15,7 +14,6 @@ namespace Eremite.View
     public class PrefabAttribute : Attribute
     {
         public readonly string path;
-        public PrefabAttribute(string path) { this.path = path; }
 
         // The resources path named by the type's [Prefab] attribute; null without one.
         public static string PrefabPath<T>() => (GetCustomAttribute(typeof(T), typeof(PrefabAttribute)) as PrefabAttribute)?.path;
@@ -60,10 +58,7 @@ namespace Eremite.View.HUD
         }
     }
 
-    public interface IBuildingRequest : IDisposable
-    {
-        BuildingModel Model { get; }
-    }
+    public interface IBuildingRequest : IDisposable { }
 
     public class BuildingRequest : IBuildingRequest
     {

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Center }
+    public enum TextAlignmentOptions { Center = 1 }
 
     public class TMP_FontAsset : ScriptableObject { }
 

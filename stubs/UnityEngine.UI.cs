@@ -57,7 +57,7 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible, FixedColumnCount }
+        public enum Constraint { FixedColumnCount = 1 }
         public Constraint constraint { get; set; }
         public int constraintCount { get; set; } = 2;
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
@@ -82,7 +82,7 @@ namespace UnityEngine.UI
 
     public class ScrollRect : MonoBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic }
+        public enum MovementType { Elastic = 1 }
         public RectTransform viewport { get; set; }
         public RectTransform content { get; set; }
         public bool horizontal { get; set; } = true;
