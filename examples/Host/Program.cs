@@ -46,16 +46,6 @@ Frames.Step(5);
 Console.WriteLine($"Wood in the main warehouse: {warehouse.Goods.GetAmount("[Mat Raw] Wood")}");
 Console.WriteLine($"Hearth range: {((HearthModel)settings.Buildings[0]).hubRange}, camp distance: {((CampModel)settings.Buildings[1]).maxDistance}");
 
-// The game calls of each job, on their own made-up data.
-RunStartJobs();
-RunNumberJobs();
-RunEmbarkJobs();
-RunBuildingJobs();
-RunTownHallJobs();
-RunRobotSlotJobs();
-RunSuperCopyJobs();
-RunRecipeSwitchJobs();
-
 partial class Program
 {
     static T Model<T>(string name) where T : ScriptableObject { var m = ScriptableObject.CreateInstance<T>(); m.name = name; return m; }
