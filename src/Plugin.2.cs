@@ -49,7 +49,7 @@ public partial class Plugin : BaseUnityPlugin
     // player presses copy, and re-apply it to the placed clone.
     // =============================================================
 
-    static Villager FC_PickEmployedVillager(IVillagersService villagers, string race)
+    static Villager FC_PickEmployedVillager(IVillagersService villagers, string race, ProductionBuilding copy)
     {
         // last resort only: take an employed villager of this race from their current job
         // to fill a vacant seat. idle villagers and default-profession villagers are skipped.
@@ -66,7 +66,7 @@ public partial class Plugin : BaseUnityPlugin
             // villagers are skipped.
             try { var st = MB.Settings; if (st != null && st.DefaultProfession != null) defName = st.DefaultProfession.Name; }
             catch { defName = null; }
-            // The first employed villager in list order is taken.
+            // The first employed villager in list order who does not already sit in the copy is taken.
             for (int i = 0; i < list.Count; i++)
             {
                 Villager v = list[i];
@@ -74,6 +74,7 @@ public partial class Plugin : BaseUnityPlugin
                 string prof = v.Profession;
                 if (string.IsNullOrEmpty(prof)) continue;            // idle - leave idle
                 if (defName != null && prof == defName) continue;    // skip the default profession
+                if (Array.IndexOf(copy.Workers, v.Id) >= 0) continue; // already seated in the copy
                 return v;
             }
         }
@@ -122,7 +123,7 @@ public partial class Plugin : BaseUnityPlugin
             // race is available and the config allows it.
             if (villager == null && FCConfig.CopyWorkersReassign.Value)
             {
-                villager = FC_PickEmployedVillager(villagers, race);
+                villager = FC_PickEmployedVillager(villagers, race, pb);
                 reassigned = villager != null;
             }
             if (villager == null) continue;

@@ -195,5 +195,22 @@ namespace WelroDex.Tests
                 Assert.Equal("Human", Seat(copy.Workers[0]));
             });
         }
+
+        // Beavers in workplaces 0 and 2 and one idle beaver listed first: the idle one takes one seat of
+        // the copy and a busy one from the source the other, never the same villager twice.
+        [Fact]
+        public void AReassignedWorkerIsNeverOneAlreadySeatedInTheCopy()
+        {
+            Source(idleBeaver: false);
+            var beaver = Game.Model<RaceModel>("Beaver");
+            villagers.ReleaseFromProfession(villagers.GetVillager(source.Workers[0]), true);
+            var second = villagers.SpawnNewVillager(beaver);
+            villagers.SetProfession(second, source.Profession, source, 0, true);
+            var idle = villagers.SpawnNewVillager(beaver);
+            villagers.Races["Beaver"].Reverse();
+            var copy = Copy();
+            Assert.Equal((idle.Id, second.Id), (copy.Workers[0], copy.Workers[2]));
+            Assert.Equal(0, source.Workers[0]);
+        }
     }
 }
