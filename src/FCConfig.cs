@@ -274,8 +274,7 @@ public static class FCConfig
 
         // This is the number of pipes per deployed automaton. Copied automatons also pay it while
         // RobotCopyCostsParts is on.
-        // Must stay above zero, because the robot menu slot divides the pipe stock by this value
-        // to show how many robots can be deployed.
+        // Zero or less makes deployment free, and the robot menu slot then shows no robot count limit.
         RobotDeployPartsCost = config.Bind(
             "Robot 机器人", "Deployment Parts Cost 部署耗材数量", 2,
             "部署一个机器人需要消耗的管道数量。\nHow many Pipes are consumed when deploying an automaton.");

@@ -187,7 +187,7 @@ namespace WelroDex
                 // invoked by reflection, so no goods are charged.
                 // POL_CLI_FC_TIERUPGRADE_ALL_UPGRADES START
                 // Every other house with the same BuildingModel receives the same
-                // upgrade. IsMaxLevelReached() is the only guard.
+                // upgrade, unless it is already past that level or at max level.
                 MethodInfo grantMI = AccessTools.Method(typeof(UpgradableBuilding), "GrantUpgrade");
                 MethodInfo riseMI  = AccessTools.Method(typeof(UpgradableBuilding), "RiseLevel");
 
@@ -204,6 +204,8 @@ namespace WelroDex
                     // Native max level check: stop at the structure's declared max level.
                     // Houses at max level are skipped so RiseLevel never goes past the top.
                     if (other.IsMaxLevelReached()) continue;
+                    // A house already past the upgrade's level holds an upgrade for it.
+                    if (other.GetCurrentLevel() > __0) continue;
 
                     // GrantUpgrade and RiseLevel are called directly instead of Upgrade, because
                     // Upgrade would re-enter this postfix for every other house. __0 and __1 are

@@ -242,6 +242,7 @@ namespace WelroDex
                 sb.Append("FC BUILDINGS (institutions): ");
                 foreach (var o in settings.Buildings)
                     if (o is InstitutionModel) sb.Append('[').Append(o.name).Append("] ");
+                Instance.Logger.LogInfo(sb.ToString());
             }
             catch { }
         }
@@ -295,10 +296,10 @@ namespace WelroDex
                 if (_fcContentSvc == null) return;
                 var settings = MainController.Instance != null ? MainController.Instance.Settings : null;
                 if (settings == null) return;
-                if (string.IsNullOrEmpty(_fcTownHallName) || settings.GetBuilding(_fcTownHallName) == null) return;
                 // Resolves the key first in case the settings hold the Town Hall under another
                 // name.
                 FC_ResolveTownHallName();
+                if (string.IsNullOrEmpty(_fcTownHallName) || settings.GetBuilding(_fcTownHallName) == null) return;
                 InjectTownHallIntoPool(_fcContentSvc);
             }
             catch { }

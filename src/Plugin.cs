@@ -129,6 +129,7 @@ namespace WelroDex
                 var sb = new System.Text.StringBuilder();
                 sb.AppendLine("==== NATIVE PANEL DUMP (TownHall reference) ====");
                 WalkUI(root, 0, sb);
+                FileLog(sb.ToString());
             }
             catch (Exception) { }
         }
@@ -170,6 +171,7 @@ namespace WelroDex
         {
             sb.Append(" |[" + img.gameObject.name + " spr=" + (img.sprite != null ? img.sprite.name : "") + " act=" + img.gameObject.activeSelf + " mat=" + (img.material != null) + "]");
         }
+        FileLog(sb.ToString());
     }
     catch (Exception) { }
 }
@@ -182,6 +184,7 @@ static void DumpTree(BuildingsPickScreen __instance, string tag)
         var sb = new System.Text.StringBuilder();
         sb.Append("TREE[" + tag + "] root=" + __instance.name);
         DumpNode(sb, __instance.transform as UnityEngine.RectTransform, 0, 3);
+        FileLog(sb.ToString());
     }
     catch (Exception) { }
 }

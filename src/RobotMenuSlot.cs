@@ -146,8 +146,9 @@ namespace WelroDex
         {
             if (counterText != null)
             {
-                // Whole robots affordable, by integer division: 7 pipes at cost 3 shows 2.
-                counterText.text = (GetAvailableParts() / PartsCost).ToString();
+                // Whole robots affordable, by integer division: 7 pipes at cost 3 shows 2. A cost of
+                // zero or less sets no pipe limit.
+                counterText.text = PartsCost > 0 ? (GetAvailableParts() / PartsCost).ToString() : "∞";
             }
 
             if (button != null)
@@ -243,6 +244,12 @@ namespace WelroDex
                 // Default stands for "no behaviour" and decides the branch below.
                 ActorTaskType behaviour = profData != null ? profData.behaviour : default;   // 建筑职业对应的机器人行为
                 bool infinite = ShiftHeld();
+                // Too few pipes for one robot: nothing is spawned, with Shift or without.
+                if (PartsCost > 0 && GetAvailableParts() < PartsCost)
+                {
+                    CloseMenu();
+                    return;
+                }
 
                 // A workshop or institution with no profession behaviour falls through to the
                 // collector branch if it is also a collector; otherwise the menu just closes.

@@ -152,7 +152,7 @@ namespace WelroDex
                 Button closeBtn = close.AddComponent<Button>();
                 closeBtn.targetGraphic = closeBg;
                 closeBtn.onClick.AddListener(Hide);
-                TMP_Text xLabel = NewText("X", close.transform, "",
+                TMP_Text xLabel = NewText("X", close.transform, "X",
                     26f, TextAlignmentOptions.Center);
                 xLabel.color = new Color(0.92f, 0.90f, 0.86f, 1f);
                 Center(xLabel.rectTransform, 40f, 40f);
@@ -325,7 +325,7 @@ namespace WelroDex
             TMP_Text hLabel = NewText("HeaderLabel", header.transform, displayName,
                 22f, TextAlignmentOptions.Center);
             hLabel.color = new Color(0.86f, 0.70f, 0.34f, 1f);
-            Center(hLabel.rectTransform, ContentInsetBottom, 34f);
+            Center(hLabel.rectTransform, 188f, 34f);
 
             // big native round icon with an optional ring overlay
             GameObject avatarBox = NewGO("AvatarBox", card.transform);

@@ -56,6 +56,13 @@ namespace WelroDex.Tests
             warehouse.Goods.Add(Pipes, 2);
             UnityEngine.Frames.Step(1);
             Assert.Equal("3", robot.Find("Content/Counter").GetComponent<TMP_Text>().text);
+            FCConfig.RobotDeployPartsCost.Value = 0;
+            try
+            {
+                UnityEngine.Frames.Step(1);
+                Assert.Equal("∞", robot.Find("Content/Counter").GetComponent<TMP_Text>().text);
+            }
+            finally { FCConfig.RobotDeployPartsCost.Value = 2; }
 
             robot.GetComponent<Button>().onClick.Invoke();
 
@@ -103,23 +110,26 @@ namespace WelroDex.Tests
             Assert.Equal(1, warehouse.GetAmount(Pipes));
         }
 
-        // A collector's robot comes from the automatons service with the model's behaviour; a short stock is
-        // emptied, never driven below zero.
+        // A collector's robot comes from the automatons service with the model's behaviour; a click with
+        // fewer pipes than a robot costs spawns and charges nothing.
         [Fact]
-        public void CollectorClickSpawnsThroughTheServiceAndTakesAShortStock()
+        public void CollectorClickSpawnsThroughTheServiceAndAShortStockSpawnsNothing()
         {
             var camp = Building<Camp>(Game.Model<CampModel>("Camp"), 2, ActorTaskType.None);
-            warehouse.Goods.Add(Pipes, 1);
+            warehouse.Goods.Add(Pipes, 3);
             var menu = Menu(2);
             menu.SetUp(camp, 0);
 
             menu.transform.Find("RobotSlot").GetComponent<Button>().onClick.Invoke();
+            menu.transform.Find("RobotSlot").GetComponent<Button>().onClick.Invoke();
 
             Assert.Equal(ActorTaskType.Collector, ((Automaton)Serviceable.ActorsService.GetActor(camp.Workers[0])).state.behaviour);
-            Assert.Equal(0, warehouse.GetAmount(Pipes));
+            Assert.Equal(new[] { true, false }, camp.Workers.Select(w => w > 0));
+            Assert.Equal(1, warehouse.GetAmount(Pipes));
         }
 
-        // An automaton that takes no workplace goes to the loose list, one per click, with Shift or without.
+        // An automaton that takes no workplace goes to the loose list, one per click while the pipes pay for
+        // it, with Shift or without.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -127,16 +137,17 @@ namespace WelroDex.Tests
         {
             pump.occupiesWorkplace = false;
             var smelter = Building<Workshop>(Game.Model<WorkshopModel>("Smelter"), 2, ActorTaskType.Work);
-            warehouse.Goods.Add(Pipes, 6);
+            warehouse.Goods.Add(Pipes, 3);
             if (shift) input.Held.Add(MB.InputConfig.InputModifierMore);
             var menu = Menu(2);
             menu.SetUp(smelter, 0);
 
             menu.transform.Find("RobotSlot").GetComponent<Button>().onClick.Invoke();
+            menu.transform.Find("RobotSlot").GetComponent<Button>().onClick.Invoke();
 
             Assert.Single(smelter.ProductionBuildingState.looseAutomatons);
             Assert.Equal(new[] { 0, 0 }, smelter.Workers);
-            Assert.Equal(4, warehouse.GetAmount(Pipes));
+            Assert.Equal(1, warehouse.GetAmount(Pipes));
         }
 
         // A workshop whose profession has no behaviour and a building that is no workshop, institution or

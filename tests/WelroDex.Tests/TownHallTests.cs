@@ -109,6 +109,7 @@ namespace WelroDex.Tests
             var window = OpenPanelOf(hall);
             Assert.Equal("城镇大厅", Text(window, "Title"));
             Assert.NotNull(window.Find("Close").GetComponent<Button>());
+            Assert.Equal("X", Text(window, "Close/X"));
             Assert.Same(gameText.font, window.Find("Title").GetComponent<TMP_Text>().font);
             Assert.Equal(32, window.Find("Backdrop").GetComponent<Image>().sprite.texture.width);
             var cards = window.Find("Scroll/Viewport/Content");

@@ -43,23 +43,25 @@ namespace WelroDex.Tests
         }
 
         // Too few planks: the house still upgrades, takes none, and every other house of its model below
-        // max level gets the same upgrade and level; a house at max level and one of another model don't.
+        // max level gets the same upgrade and level; a house at max level, one already past the upgrade's
+        // level and one of another model don't.
         // Its upgrades panel hides the goods row and the "no goods" text.
         [Fact]
         public void AHouseUpgradesFreeAndEveryOtherHouseOfItsModelFollows()
         {
             warehouse.Goods.Add("Planks", 3);
             var model = Shelter("Shelter");
-            House first = House(model, 0), second = House(model, 0), top = House(model, 2), other = House(Shelter("Big Shelter"), 0);
+            House first = House(model, 0), second = House(model, 0), top = House(model, 2), older = House(model, 1), other = House(Shelter("Big Shelter"), 0);
             Assert.True(first.CanUpgrade());
             Assert.True(first.AllGoodsAvailableFor(0));
             first.RemoveGoods(0, null);
             first.Upgrade(0, 1);
             Assert.Equal(3, warehouse.Goods.GetAmount("Planks"));
-            Assert.Equal(new[] { 1, 1, 2, 0 }, new[] { first, second, top, other }.Select(h => h.GetCurrentLevel()));
+            Assert.Equal(new[] { 1, 1, 2, 1, 0 }, new[] { first, second, top, older, other }.Select(h => h.GetCurrentLevel()));
             Assert.True(second.UpgradableState.upgrades[0][1]);
             Assert.False(second.UpgradableState.upgrades[0][0]);
             Assert.False(other.UpgradableState.upgrades[0][1]);
+            Assert.False(older.UpgradableState.upgrades[0][1]);
 
             var panel = new GameObject("Upgrades Panel").AddComponent<BuildingUpgradesPanel>();
             panel.Show(first);
