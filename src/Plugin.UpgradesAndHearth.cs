@@ -418,6 +418,8 @@ namespace WelroDex
         // -----------------------------------------------------------------
         [HarmonyPatch(typeof(MetaPerksService), "GetBasePreparationPoints")]
         [HarmonyPrefix]
+        // After AddAutoUnlockedBuildings, which would otherwise put the camps back.
+        [HarmonyPriority(Priority.LowerThanNormal)]
         static void RemoveLowTierCampsFromMetaContent()
         {
             try
@@ -649,6 +651,8 @@ namespace WelroDex
         // fractional part is a chance for one more.
         [HarmonyPatch(typeof(ProductionCalculator), "GetProductionMultiplier")]
         [HarmonyPostfix]
+        // Before Robot_ProductionMultiplier, so the bonus is multiplied too.
+        [HarmonyPriority(Priority.HigherThanNormal)]
         static void RobotGetsEngineBonus(ProductionCalculator __instance, Building building, Actor actor, ref int __result)
         {
             try
