@@ -185,7 +185,6 @@ namespace WelroDex
 
                 // Other houses get the upgrade through the game's own grant and level methods,
                 // invoked by reflection, so no goods are charged.
-                // POL_CLI_FC_TIERUPGRADE_ALL_UPGRADES START
                 // Every other house with the same BuildingModel receives the same
                 // upgrade, unless it is already past that level or at max level.
                 MethodInfo grantMI = AccessTools.Method(typeof(UpgradableBuilding), "GrantUpgrade");
@@ -216,7 +215,6 @@ namespace WelroDex
                     riseMI?.Invoke(other, null);
                     synced++;
                 }
-                // POL_CLI_FC_TIERUPGRADE_ALL_UPGRADES END
             }
             catch (Exception ex)
             {
@@ -227,7 +225,6 @@ namespace WelroDex
         // ---------- Hearth: max HP, decoration resistance, production boost ----------
         // Ancient Hearth's maximum resilience: base HP + upgrade bonus (multiplied)
         // + optional per-decoration bonus.
-        // POL_MOD_FC_HEARTH_MAX_RESILIENCE START
         [HarmonyPatch(typeof(EffectsService), "GetHearthMaxHP")]
         [HarmonyPostfix]
         static void WelroDex_HearthMaxHP_X10(EffectsService __instance, ref int __result)
@@ -244,7 +241,6 @@ namespace WelroDex
                 EffectsState effs = __instance.Effects;
                 if (effs == null) return;
                 int bonus = effs.hearthBonusHP;
-                // POL_MOD_FC_DECORATION_RESISTANCE START
                 // +resistance per placed decoration tile, tier-scaled.
                 int decoBonus = 0;
                 if (FCConfig.EnableDecorationResistance.Value)
@@ -283,14 +279,12 @@ namespace WelroDex
                     }
                     catch (Exception) { }
                 }
-                // POL_MOD_FC_DECORATION_RESISTANCE END
                 // Replaces the game's HP entirely: e.g. base 100, bonus 20, multiplier 3,
                 // decorations 40 gives 200; never below 1.
                 __result = Mathf.Max(1, hp + (bonus * FCConfig.HearthUpgradeBonusMultiplier.Value) + decoBonus);
             }
             catch (Exception) { }
         }
-        // POL_MOD_FC_HEARTH_MAX_RESILIENCE END
 
         // Ancient Hearth level also determines the production rate of primary good producers;
         // other buildings remain unchanged.
@@ -334,7 +328,6 @@ namespace WelroDex
             return FCConfig.HearthLevel1ProductionMultiplier.Value;
         }
 
-        // POL_MOD_FC_DECORATION_RESISTANCE START
         // ---------- Decorations add resolve ----------
         // Each decoration adds a tier-scaled bonus per tile to the resolve value.
         [HarmonyPatch(typeof(ResolveService), "GetResolveFor")]
@@ -385,11 +378,9 @@ namespace WelroDex
             }
             catch { return 0; }
         }
-        // POL_MOD_FC_DECORATION_RESISTANCE END
 
         // ---------- House capacity ----------
         // House capacity: both the model-derived capacity and the effective capacity are multiplied.
-        // POL_MOD_FC_HOUSE_CAPACITY START
         [HarmonyPatch(typeof(EffectsService), "GetHouseCapacity", typeof(House))]
         [HarmonyPostfix]
         static void GetHouseCapacity_House_Postfix(ref int __result)
@@ -406,7 +397,6 @@ namespace WelroDex
         {
             __result = __result * FCConfig.HouseCapacityMultiplier.Value;
         }
-        // POL_MOD_FC_HOUSE_CAPACITY END
 
         // ---------- Low-tier camps ----------
 
@@ -476,7 +466,6 @@ namespace WelroDex
         }
 
         // ---------- Embark pick screen: room for the extra picked rows ----------
-        // POL_MOD_FC_PICKED_HEIGHTS START
         // Embark pick screen: grow the pick-summary list (Content/Picked) so the
         // grid has room for all configured picks above the ConfirmButton. The
         // sizing runs in a coroutine once the screen is active and laid out.
@@ -643,9 +632,6 @@ namespace WelroDex
             catch (Exception) { }
         }
 
-        // POL_MOD_FC_PICKED_HEIGHTS END
-
-        // POL_MOD_FC_ENGINE_BONUS_ROBOTS START
         // Actors that cannot crit production (robots) with a multiplier of 1 get the
         // building's chanceForExtraProductionBonus: the whole part is added, the
         // fractional part is a chance for one more.
@@ -676,9 +662,7 @@ namespace WelroDex
             }
             catch (Exception ex) { Instance.Logger.LogError("FC ERR RobotGetsEngineBonus: " + ex.Message); }
         }
-        // POL_MOD_FC_ENGINE_BONUS_ROBOTS END
 
-        // POL_MOD_FC_INGREDIENT_SWITCH_ENABLED START
         // Ingredient helpers: which ingredients can be picked, whether a recipe's
         // ingredient sets are covered by storage, and ingredient lookup by priority.
         static bool FC_IngredientUsable(IngredientState ingredient)
@@ -703,7 +687,6 @@ namespace WelroDex
             return FCConfig.EnableRecipeAutoSwitch.Value && FCConfig.AutoSwitchIngredient.Value;
         }
 
-        // POL_MOD_FC_LOG_THROTTLE START
         // Per-key wall-clock throttle for logs that would fire every frame.
         // Returns true when the key was last logged >= `seconds` ago and refreshes the timestamp.
         static bool FC_LogThrottled(string key, float seconds = 5f)
@@ -719,7 +702,6 @@ namespace WelroDex
             FC_LogThrottleTimes[key] = now;
             return true;
         }
-        // POL_MOD_FC_LOG_THROTTLE END
 
         static bool FC_SetCovered(IngredientState[] set, GoodsCollection storage, bool respectAllowed)
         {
@@ -837,6 +819,5 @@ namespace WelroDex
         {
             return FC_RecipeCanBeStocked(recipe, storage, entrance, true);
         }
-        // POL_MOD_FC_INGREDIENT_SWITCH_ENABLED END
     }
 }
