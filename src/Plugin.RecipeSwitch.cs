@@ -348,7 +348,7 @@ namespace WelroDex
         }
 
         // ============================================================
-        // SECTION D2 — WORKSHOP RECIPE AUTO-SWITCH
+        // WORKSHOP RECIPE AUTO-SWITCH
         // ============================================================
         //
         // When no active recipe of a workshop can start, pick the best
@@ -686,7 +686,7 @@ namespace WelroDex
         }
 
         // ============================================================
-        // SECTION E2 — INGREDIENT SLOT OVERLAY
+        // INGREDIENT SLOT OVERLAY
         // ============================================================
         //
         // Drives the workshop panel's ingredient slots to show the
@@ -903,10 +903,10 @@ namespace WelroDex
             }
         }
         // ============================================================
-        // SECTION D3 — BLIGHT POST RECIPE AUTO-SWITCH
+        // BLIGHT POST RECIPE AUTO-SWITCH
         // ============================================================
         //
-        // Mirrors Section D2 for blight posts: when no active recipe
+        // Mirrors the workshop auto-switch for blight posts: when no active recipe
         // can start, produce the best idle recipe that can.
         // ============================================================
 
@@ -1025,7 +1025,7 @@ namespace WelroDex
         }
 
         // ============================================================
-        // SECTION D4 — BLIGHT POST INGREDIENT HAULING
+        // BLIGHT POST INGREDIENT HAULING
         // ============================================================
         //
         // When no recipe can start, pull missing ingredients for the
