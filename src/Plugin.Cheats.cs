@@ -63,7 +63,7 @@ namespace WelroDex
                 if (state == null) return;
 
                 // The warehouse is filled first, before effects that might change storage apply.
-                TopUpWarehouseTo200();
+                TopUpWarehouse();
 
                 foreach (var name in FC_StartingCornerstoneNames)
                 {
@@ -92,7 +92,7 @@ namespace WelroDex
         }
 
         // Raise every good in the main warehouse to the configured amount.
-        private static void TopUpWarehouseTo200()
+        private static void TopUpWarehouse()
         {
             try
             {
@@ -116,7 +116,7 @@ namespace WelroDex
                         goods.Add(key, target - amount);
                 }
             }
-            catch (Exception e) { Instance.Logger.LogError("FC ERR TopUpWarehouseTo200: " + e.Message); }
+            catch (Exception e) { Instance.Logger.LogError("FC ERR TopUpWarehouse: " + e.Message); }
         }
 
         #endregion

@@ -356,7 +356,7 @@ public partial class Plugin : BaseUnityPlugin
     /// </summary>
     [HarmonyPatch(typeof(Eremite.Controller.MainController), "OnServicesReady")]
     [HarmonyPostfix]
-    static void DoubleCoverageRange()
+    static void ScaleCoverageOnServicesReady()
     {
         EnsureCoverageScaled("OnServicesReady");
     }

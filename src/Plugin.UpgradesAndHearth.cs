@@ -227,7 +227,7 @@ namespace WelroDex
         // + optional per-decoration bonus.
         [HarmonyPatch(typeof(EffectsService), "GetHearthMaxHP")]
         [HarmonyPostfix]
-        static void WelroDex_HearthMaxHP_X10(EffectsService __instance, ref int __result)
+        static void RecomputeHearthMaxHP(EffectsService __instance, ref int __result)
         {
             try
             {
