@@ -31,7 +31,6 @@ namespace WelroDex
 {
     public partial class Plugin : BaseUnityPlugin
     {
-#pragma warning restore BepInEx003
         ///////////////////////////////////////////////////////////////////
         ///                    Custom Mod CODE                        ///
         /////////////////////////////////////////////////////////////////
